@@ -1,0 +1,182 @@
+using DeviceManager.Model.Define;
+using DeviceManager.Properties;
+using System;
+using System.Configuration;
+using System.Windows;
+using System.Windows.Markup;
+
+namespace DeviceManager.View
+{
+    /// <summary>
+    /// DeviceEditor.xaml에 대한 상호 작용 논리
+    /// </summary>
+    public partial class DeviceEditor : Window
+    {
+        MainWindow mainWindow;
+        public DeviceEditor(MainWindow _mainWindow)
+        {
+            this.mainWindow = _mainWindow;
+            InitializeComponent();
+            this.rb_itemHTTP.IsChecked = true;
+            this.rb_DeviceType_CAMERA.IsChecked = true;
+            rb_DeviceType_AIBOX.Content = ConfigurationManager.AppSettings["AIBoxName"];
+        }
+
+
+        public void SetInit(LIST_DEVICEINFO selectedDeviceinfo)
+        {
+
+            if (selectedDeviceinfo == null)
+            {
+                return;
+            }
+
+
+
+            Tv_ItemIP.Text = selectedDeviceinfo.IPADDR; 
+
+            if (selectedDeviceinfo.nHttpType == 0)
+            {
+                this.rb_itemHTTP.IsChecked = true;
+            }
+            else
+            {
+                this.rb_itemHTTP.IsChecked = false;
+            }
+            if (selectedDeviceinfo.mDeviceData.vend[2] == 0)
+            {
+                this.rb_DeviceType_CAMERA.IsChecked = true;
+            }
+            else   if (selectedDeviceinfo.mDeviceData.vend[2] == 1)
+            {
+                this.rb_DeviceType_DVR.IsChecked = true;
+            }
+            else if (selectedDeviceinfo.mDeviceData.vend[2] == 2 || selectedDeviceinfo.mDeviceData.vend[2] == 3)
+            {
+                this.rb_DeviceType_AIBOX.IsChecked = true;
+            }
+            Tv_ItemHttpPort.Text = string.Format("{0}", selectedDeviceinfo.HTTPPort);
+            Tv_ItemID.Text = selectedDeviceinfo.ID;
+            Tv_ItemPasswd.Password = selectedDeviceinfo.strPasswd;
+        }
+
+        private void bt_ListAdd(object sender, RoutedEventArgs e)
+        {
+            var deviceinfo = GetDeviceInfo();
+            if(deviceinfo ==null)
+            {
+                return;
+            }
+            this.mainWindow.AddDeviceList(deviceinfo);
+        }
+        private void bt_ListDel(object sender, RoutedEventArgs e)
+        {
+            var deviceinfo = GetDeviceInfo();
+            if (deviceinfo == null)
+            {
+                return;
+            }
+            this.mainWindow.DelDeviceList(deviceinfo);
+        }
+        private void bt_ListEdit(object sender, RoutedEventArgs e)
+        {
+            var deviceinfo = GetDeviceInfo();
+            if (deviceinfo == null)
+            {
+                return;
+            }
+            this.mainWindow.EditDeviceList(deviceinfo);
+        }
+        public void SelectItem(LIST_DEVICEINFO  selectedDeviceinfo)
+        {
+            if (selectedDeviceinfo == null)
+            {
+                return;
+            }
+
+            Tv_ItemIP.Text = selectedDeviceinfo.IPADDR;
+
+            if (selectedDeviceinfo.nHttpType == 0)
+            {
+                this.rb_itemHTTP.IsChecked = true;
+            }
+            else
+            {
+                this.rb_itemHTTP.IsChecked = false;
+            }
+            if (selectedDeviceinfo.mDeviceData.vend[2] == 0)
+            {
+                this.rb_DeviceType_CAMERA.IsChecked = true;
+            }
+            else if (selectedDeviceinfo.mDeviceData.vend[2] == 1)
+            {
+                this.rb_DeviceType_DVR.IsChecked = true;
+            }
+            else if (selectedDeviceinfo.mDeviceData.vend[2] == 2 || selectedDeviceinfo.mDeviceData.vend[2] == 3)
+            {
+                this.rb_DeviceType_AIBOX.IsChecked = true;
+            }
+            Tv_ItemHttpPort.Text = string.Format("{0}", selectedDeviceinfo.HTTPPort);
+            Tv_ItemID.Text = selectedDeviceinfo.ID;
+            Tv_ItemPasswd.Password = selectedDeviceinfo.strPasswd;
+        }
+
+
+        LIST_DEVICEINFO GetDeviceInfo()
+        {
+
+            if (string.IsNullOrEmpty(Tv_ItemHttpPort.Text))
+            {
+                MessageBox.Show("No IP entered.");
+                return null;
+            }
+            var item = new LIST_DEVICEINFO();
+
+            item.IPADDR = Tv_ItemIP.Text ;
+
+            try
+            {
+                item.HTTPPort = int.Parse(Tv_ItemHttpPort.Text);
+            }
+            catch (FormatException)
+            {
+                item.HTTPPort = 0;
+                MessageBox.Show("Please enter a Port value normally.");
+                return null;
+            }
+            item.ID = Tv_ItemID.Text ;
+            item.strPasswd = Tv_ItemPasswd.Password ;
+            if(rb_itemHTTP.IsChecked == true)
+            {
+                item.nHttpType = 0;
+            }
+            else
+            {
+                item.nHttpType = 1;
+
+            }
+
+
+            if (rb_DeviceType_CAMERA.IsChecked == true)
+            {
+                item.mDeviceData.vend[2] = 0;
+
+            }else if (rb_DeviceType_DVR.IsChecked == true)
+            {
+                item.mDeviceData.vend[2] = 1;
+            }
+            else if (rb_DeviceType_AIBOX.IsChecked == true)
+            {
+                item.mDeviceData.vend[2] = 2;
+            }
+
+
+            return item;
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            this.mainWindow.SendClose(VIEWTYPE.DEVICE_EDITOR);
+        }
+    }
+}
