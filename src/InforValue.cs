@@ -1,6 +1,4 @@
 using DeviceManager.Interface;
-using DeviceManager.ModalWindows;
-using DeviceManager.Network;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

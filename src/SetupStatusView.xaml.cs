@@ -8,8 +8,6 @@ using System.Windows.Input;
 using DeviceManager.Interface;
 using DeviceManager.Model;
 using Newtonsoft.Json.Linq;
-using DeviceManager.Network;
-using DeviceManager.ModalWindows;
 
 namespace DeviceManager.View
 {

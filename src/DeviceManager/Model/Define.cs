@@ -1,5 +1,4 @@
 using DeviceManager.Interface;
-using DeviceManager.Utils;
 using System.CodeDom.Compiler;
 using System.Xml.Serialization;
 

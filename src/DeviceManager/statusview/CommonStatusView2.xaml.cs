@@ -1,5 +1,4 @@
 using DeviceManager.Model;
-using DeviceManager.Utils;
 using DeviceManager.View;
 using System;
 using System.Collections.Generic;

@@ -144,7 +144,7 @@ namespace DeviceManager.View
 
             m_selectedDeviceinfo = selectedDeviceinfo;
 
-            if (selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_VENDOR.SYVEREL_IMAGE)
+            if (selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.CAMERA)
             {
                 TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0);
 
@@ -163,8 +163,8 @@ namespace DeviceManager.View
                     mainWindow.GetAccountPass(m_selectedDeviceinfo),
                     HTTP_TYPE.POST, logindata.ToString(), "");
             }
-            else if (selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_VENDOR.SYVEREL_ADBox
-                || selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_VENDOR.SYVEREL_AIBridge)
+            else if (selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBOX
+                || selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBRIDGE)
             {
                 String strRetData = "";
 
@@ -550,7 +550,7 @@ namespace DeviceManager.View
 
             m_statusView.SetDeviceList(deviceList);
 
-            if (m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_VENDOR.SYVEREL_IMAGE)
+            if (m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.CAMERA)
             {
                 TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0);
 
@@ -568,11 +568,11 @@ namespace DeviceManager.View
                     mainWindow.GetAccountPass(m_selectedDeviceinfo),
                     HTTP_TYPE.POST, logindata.ToString(), "");
             }
-            else if (m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_VENDOR.SYVEREL_ADBox)
+            else if (m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBOX)
             {
                 SetAiboxTime(m_selectedDeviceinfo);
             }
-            else if (m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_VENDOR.SYVEREL_AIBridge)
+            else if (m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBRIDGE)
             {
                 SetAiBridgeTime(m_selectedDeviceinfo);
             }
@@ -633,7 +633,7 @@ namespace DeviceManager.View
 
         public void GetMultiThreadRun(LIST_DEVICEINFO deviceInfo)
         {
-            if (deviceInfo.mDeviceData.vend[2] == (byte)DEVICE_VENDOR.SYVEREL_IMAGE)
+            if (deviceInfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.CAMERA)
             {
                 TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0);
 
@@ -651,11 +651,11 @@ namespace DeviceManager.View
                     mainWindow.GetAccountPass(deviceInfo),
                     HTTP_TYPE.POST, logindata.ToString(), "");
             }
-            else if(deviceInfo.mDeviceData.vend[2] == (byte)DEVICE_VENDOR.SYVEREL_ADBox)
+            else if(deviceInfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBOX)
             {
                 SetAiboxTime(deviceInfo);
             }
-            else if (deviceInfo.mDeviceData.vend[2] == (byte)DEVICE_VENDOR.SYVEREL_AIBridge)
+            else if (deviceInfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBRIDGE)
             {
                 SetAiBridgeTime(deviceInfo);
             }

@@ -1,5 +1,4 @@
-using DeviceManager.Model.Define;
-using DeviceManager.Properties;
+using static DeviceManager.Model.Define;
 using System;
 using System.Configuration;
 using System.Windows;

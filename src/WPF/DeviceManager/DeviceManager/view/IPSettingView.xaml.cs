@@ -9,7 +9,6 @@ using System.Windows.Input;
 using DeviceManager.Interface;
 using DeviceManager.Model;
 using DeviceManager.StatusView;
-using DeviceManager.view;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Vlc.DotNet.Wpf;
@@ -761,7 +760,7 @@ namespace DeviceManager.View
                 IPtextDNS2.text4.Text = DNS2[3];
             }
 
-            if (m_selectedDeviceinfo.mDeviceData.net_type == (int)IPINFORM.DYNAMIC)
+            if (m_selectedDeviceinfo.mDeviceData.net_type == (int)Define.NetworkType.DHCP)
             {
                 CB_networkType.SelectedIndex = 1;
             }
