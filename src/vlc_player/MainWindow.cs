@@ -360,7 +360,7 @@ namespace DeviceManager.View
 
                 strBody = string.Format("{{\"username\": \"admin\", \"password\": \"{0}\"}}", strChangedPassword);
 
-                var request3 = new HttpSenderModel
+                var requestInit = new HttpSenderModel
                 {
                     type = HTTP_GET_CGI.SET_AIBRIDGE_PASSWORD_INIT_SET,
                     strUri = strUri,
@@ -374,7 +374,7 @@ namespace DeviceManager.View
                     strCookie = null
                 };
 
-                if (!HttpConnector.HttpInterfaceRun(request3, ref strResult))
+                if (!HttpConnector.HttpInterfaceRun(requestInit, ref strResult))
                 {
                     statusView.SendMessage(deviceInfo.IPADDR, strResult, true);
                     return;
