@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace DeviceManager.Interface
 {
@@ -290,14 +291,15 @@ namespace DeviceManager.Interface
                         request.Headers.TryAddWithoutValidation("Cookie", sender.strCookie);
                     }
 
-                    using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult())
+                    // off the caller's thread, so that a call from the UI thread does not wait on itself
+                    using (HttpResponseMessage response = Task.Run(() => client.SendAsync(request)).GetAwaiter().GetResult())
                     {
                         if (!response.IsSuccessStatusCode)
                         {
                             byResult = Encoding.UTF8.GetBytes(string.Format("FAIL : HTTP {0} {1}", (int)response.StatusCode, response.ReasonPhrase));
                             return false;
                         }
-                        byResult = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
+                        byResult = Task.Run(() => response.Content.ReadAsByteArrayAsync()).GetAwaiter().GetResult();
                         return true;
                     }
                 }

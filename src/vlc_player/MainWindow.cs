@@ -111,7 +111,7 @@ namespace DeviceManager.View
             else if (m_selectedDeviceinfo.mDeviceData.vend[2] == 1)
             {
                 strQuery = string.Format("&pre_passwd={0}&passwd={1}",
-                mainWindow.GetAccountID(m_selectedDeviceinfo), strChangedPassword);
+                mainWindow.GetAccountPass(m_selectedDeviceinfo), strChangedPassword);
 
                 url = string.Format("{0}://{1}:{2}", Define.GetHttpType(m_selectedDeviceinfo.nHttpType),
                 m_selectedDeviceinfo.IPADDR, m_selectedDeviceinfo.HTTPPort);
@@ -578,7 +578,7 @@ namespace DeviceManager.View
                 else if (device.mDeviceData.vend[2] == 1)
                 {
                     strQuery = string.Format("&pre_passwd={0}&passwd={1}",
-                    mainWindow.GetAccountID(device), strChangedPassword);
+                    mainWindow.GetAccountPass(device), strChangedPassword);
 
                     url = string.Format("{0}://{1}:{2}", Define.GetHttpType(device.nHttpType),
                     device.IPADDR, device.HTTPPort);

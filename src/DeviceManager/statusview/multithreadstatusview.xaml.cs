@@ -710,7 +710,7 @@ namespace DeviceManager.View
 
             string Uri;
             Uri = string.Format("{0}://{1}:{2}", Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
-            HttpConnector.HttpDeviceInfo2(HTTP_GET_CGI.SET_DVR_FIRMWARE_UPGRADE_LOGIN, Uri, "", mainWindow.GetAccountPass(deviceInfo), mainWindow.GetAccountPass(deviceInfo), HTTP_TYPE.POST, loginJson.ToString(), deviceInfo.strLoginISESSIONID);
+            HttpConnector.HttpDeviceInfo2(HTTP_GET_CGI.SET_DVR_FIRMWARE_UPGRADE_LOGIN, Uri, "", mainWindow.GetAccountID(deviceInfo), mainWindow.GetAccountPass(deviceInfo), HTTP_TYPE.POST, loginJson.ToString(), deviceInfo.strLoginISESSIONID);
 
         }
 

@@ -200,7 +200,7 @@ namespace DeviceManager.View
 
                 string strUrl = string.Format("{0}://{1}:{2}", Define.GetHttpType(m_selectedDeviceinfo.nHttpType), m_selectedDeviceinfo.IPADDR, m_selectedDeviceinfo.HTTPPort);
                 HttpConnector.HttpDeviceInfo2(HTTP_GET_CGI.SET_NVR_SYSTEMDB_EXPORT_LOGIN, strUrl, "",
-                    mainWindow.GetAccountPass(m_selectedDeviceinfo), mainWindow.GetAccountPass(m_selectedDeviceinfo),
+                    mainWindow.GetAccountID(m_selectedDeviceinfo), mainWindow.GetAccountPass(m_selectedDeviceinfo),
                     HTTP_TYPE.POST, jsonData.ToString(), m_selectedDeviceinfo.strLoginISESSIONID);
                 return;
             }
