@@ -126,9 +126,13 @@ namespace DeviceManager
                 UpdateDeviceLIst();
         }
 
-        private void Account_Changed(object sender, RoutedEventArgs e)
+        private void AccountID_Changed(object sender, TextChangedEventArgs e)
         {
             m_strAccountID = TB_AccountID.Text;
+        }
+
+        private void AccountPass_Changed(object sender, RoutedEventArgs e)
+        {
             m_strAccountPass = PB_AccountPass.Password;
         }
 

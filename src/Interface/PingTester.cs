@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
@@ -22,7 +23,7 @@ namespace DeviceManager.Interface
                     return ping.Send(strIP, 1000).Status == IPStatus.Success;
                 }
             }
-            catch (PingException)
+            catch (Exception) // no answer, or not an address
             {
                 return false;
             }

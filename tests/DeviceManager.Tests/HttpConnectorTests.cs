@@ -148,6 +148,20 @@ namespace DeviceManager.Tests
         }
 
         [Fact]
+        public void HttpDeviceInfo2_JoinsTheQueryToAPathThatCarriesItsOwn()
+        {
+            StandInDevice camera = new StandInDevice("camera", "admin", "1234");
+            string url = Start(camera);
+            string answer = null;
+            HttpConnector.s_HttpResultCallback = (type, baseUrl, ok, body) => answer = body;
+
+            HttpConnector.HttpDeviceInfo2(HTTP_GET_CGI.SET_PASSWORD_CAMERA_SET, url, "&usrcnt0=1&usrid0=admin&passwd0=New-pass1&groupid0=ADMIN",
+                "admin", "1234", HTTP_TYPE.GET, "", "");
+            Assert.Contains("return_code=0", answer);
+            Assert.Equal("New-pass1", camera.Password);
+        }
+
+        [Fact]
         public void UnreachableDevice_FailsWithAReason()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
