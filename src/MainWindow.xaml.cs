@@ -92,11 +92,17 @@ namespace DeviceManager
                 if (m_nicList.Count > 0)
                     CB_Nic.SelectedIndex = 0;
             }
-            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException || ex is BadImageFormatException)
+            catch (Exception ex) when (LibraryMissing(ex))
             {
                 LogView(LOGLEVEL.ERROR, "SEARCH", "", "daldanexDeviceLib.dll: " + ex.Message);
             }
             UpdateDeviceLIst();
+        }
+
+        /// <summary>daldanexDeviceLib.dll is not beside the program (or not for this platform).</summary>
+        static bool LibraryMissing(Exception ex)
+        {
+            return ex is DllNotFoundException || ex is EntryPointNotFoundException || ex is BadImageFormatException;
         }
 
         private void Window_Closed(object sender, EventArgs e)
@@ -105,7 +111,7 @@ namespace DeviceManager
             {
                 m_connector.DetachDll();
             }
-            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException || ex is BadImageFormatException)
+            catch (Exception ex) when (LibraryMissing(ex))
             {
             }
             m_previewView?.Close();
@@ -266,7 +272,7 @@ namespace DeviceManager
                 {
                     m_connector.ConDeviceSearch();
                 }
-                catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException || ex is BadImageFormatException)
+                catch (Exception ex) when (LibraryMissing(ex))
                 {
                     LogView(LOGLEVEL.ERROR, "SEARCH", "", "daldanexDeviceLib.dll: " + ex.Message);
                 }

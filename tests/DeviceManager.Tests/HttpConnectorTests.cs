@@ -16,12 +16,18 @@ namespace DeviceManager.Tests
     {
         readonly List<StandInDevice> m_devices = new List<StandInDevice>();
 
-        string Start(StandInDevice device)
+        static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
+
+        string Start(StandInDevice device)
+        {
+            int port = FreePort();
             device.Start(port);
             m_devices.Add(device);
             return "http://127.0.0.1:" + port;
@@ -164,13 +170,8 @@ namespace DeviceManager.Tests
         [Fact]
         public void UnreachableDevice_FailsWithAReason()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
             string result = "";
-            Assert.False(HttpConnector.HttpInterfaceRun(Json("http://127.0.0.1:" + port + "/api/aibox/system/reboot", HTTP_TYPE.GET, null), ref result));
+            Assert.False(HttpConnector.HttpInterfaceRun(Json("http://127.0.0.1:" + FreePort() + "/api/aibox/system/reboot", HTTP_TYPE.GET, null), ref result));
             Assert.StartsWith("FAIL : ", result);
         }
     }
