@@ -126,19 +126,19 @@ namespace DeviceManager
                     m_timeSettingView.DeviceSetup(deviceInfo);
                     break;
                 case SET_NETWORK_UPNP_STEP2_GET:
-                case SET_NETWORK_DDNS_STEP2_GET:
-                case SET_NETWORK_HTTPS_STEP2_GET:
                 case SET_NETWORK_UPNP_STEP2_GET_FORSET:
+                    deviceInfo.json_DeviceFromWeb_UPNP = data;
+                    NetworkSettingGot(type, deviceInfo);
+                    break;
+                case SET_NETWORK_DDNS_STEP2_GET:
                 case SET_NETWORK_DDNS_STEP2_GET_FORSET:
+                    deviceInfo.json_DeviceFromWeb_DDNS = data;
+                    NetworkSettingGot(type, deviceInfo);
+                    break;
+                case SET_NETWORK_HTTPS_STEP2_GET:
                 case SET_NETWORK_HTTPS_STEP2_GET_FORSET:
-                    string strName = type.ToString();
-                    if (strName.Contains("UPNP")) deviceInfo.json_DeviceFromWeb_UPNP = data;
-                    else if (strName.Contains("DDNS")) deviceInfo.json_DeviceFromWeb_DDNS = data;
-                    else deviceInfo.json_DeviceFromWeb_HTTPS = data;
-                    if (strName.EndsWith("_FORSET"))
-                        m_networkSettingView.DeviceSetup(type, deviceInfo);
-                    else
-                        m_networkSettingView.SetControl(type, deviceInfo);
+                    deviceInfo.json_DeviceFromWeb_HTTPS = data;
+                    NetworkSettingGot(type, deviceInfo);
                     break;
                 case SET_SETUP_STEP2_GETSETUP:
                     deviceInfo.json_DeviceFromWebSetupData = data;
@@ -335,6 +335,14 @@ namespace DeviceManager
                     Dispatcher.BeginInvoke(new Action(() => MessageBox.Show(string.Format("SystemDB Down Fail! {0}", strMessage))));
                     break;
             }
+        }
+
+        void NetworkSettingGot(HTTP_GET_CGI type, LIST_DEVICEINFO deviceInfo)
+        {
+            if (type.ToString().EndsWith("_FORSET"))
+                m_networkSettingView.DeviceSetup(type, deviceInfo);
+            else
+                m_networkSettingView.SetControl(type, deviceInfo);
         }
 
         void NetworkSetDone(LIST_DEVICEINFO deviceInfo, string strResult)
