@@ -7,7 +7,7 @@
  *   MSG_IP_SET: a DEVICE_IPCHANGE, applied by the device whose MAC it names.
  * Settings, read at run time from the environment (never an address written here):
  *   DEVICE_SEARCH_ADDR  where the search goes (default: the limited broadcast; 127.0.0.1 for the stand-in)
- *   DEVICE_SEARCH_PORT  its UDP port (default 9010)
+ *   DEVICE_SEARCH_PORT  its UDP port, or several separated by commas (default 9010)
  *   DEVICE_SEARCH_MS    how long answers are collected (default 2000)
  * Build: Windows  x86_64-w64-mingw32-gcc -shared -o daldanexDeviceLib.dll daldanexDeviceLib.c -lws2_32
  *        Linux    gcc -shared -fPIC -o libdaldanexDeviceLib.so daldanexDeviceLib.c
@@ -113,16 +113,26 @@ static int setting(const char *name, int fallback)
     return value && *value ? atoi(value) : fallback;
 }
 
-static struct sockaddr_in search_address(void)
+/* sends the packet to the search address on each port of DEVICE_SEARCH_PORT */
+static void send_to_devices(sock_t sock, const unsigned char *packet, int size)
 {
     struct sockaddr_in to;
     const char *addr = getenv("DEVICE_SEARCH_ADDR");
+    const char *ports = getenv("DEVICE_SEARCH_PORT");
+    char *next;
     memset(&to, 0, sizeof(to));
     to.sin_family = AF_INET;
-    to.sin_port = htons((unsigned short)setting("DEVICE_SEARCH_PORT", 9010));
     if (!addr || inet_pton(AF_INET, addr, &to.sin_addr) != 1)
         to.sin_addr.s_addr = htonl(INADDR_BROADCAST);
-    return to;
+    if (!ports || !*ports)
+        ports = "9010";
+    for (;;) {
+        to.sin_port = htons((unsigned short)strtol(ports, &next, 10));
+        sendto(sock, (const char *)packet, size, 0, (struct sockaddr *)&to, sizeof(to));
+        if (*next != ',')
+            break;
+        ports = next + 1;
+    }
 }
 
 /* a UDP socket on the selected NIC, allowed to broadcast */
@@ -192,7 +202,6 @@ EXPORT void CloseLib(void)
 EXPORT void DeviceSearch(DeviceListCallback callback)
 {
     unsigned char packet[512];
-    struct sockaddr_in to;
     int xid;
     long deadline;
     sock_t sock;
@@ -204,8 +213,7 @@ EXPORT void DeviceSearch(DeviceListCallback callback)
 
     xid = rand();
     put_int(put_int(put_int(packet, CON_MAGIC), MSG_IP_SEARCH), xid);
-    to = search_address();
-    sendto(sock, (const char *)packet, HEADER_SIZE, 0, (struct sockaddr *)&to, sizeof(to));
+    send_to_devices(sock, packet, HEADER_SIZE);
 
     deadline = now_ms() + setting("DEVICE_SEARCH_MS", 2000);
     while (now_ms() < deadline) {
@@ -294,7 +302,6 @@ EXPORT void DeviceLibChangeDeviceInfo(DEVICE_IPCHANGE *pstDeviceInfo)
 {
     unsigned char packet[SET_SIZE];
     unsigned char *p = packet;
-    struct sockaddr_in to;
     sock_t sock;
 
     start();
@@ -315,7 +322,6 @@ EXPORT void DeviceLibChangeDeviceInfo(DEVICE_IPCHANGE *pstDeviceInfo)
     p = put_str(p, pstDeviceInfo->strID, 32);
     put_str(p, pstDeviceInfo->strPassword, 32);
 
-    to = search_address();
-    sendto(sock, (const char *)packet, SET_SIZE, 0, (struct sockaddr *)&to, sizeof(to));
+    send_to_devices(sock, packet, SET_SIZE);
     close_socket(sock);
 }
