@@ -173,7 +173,8 @@ namespace DeviceManager
         {
             if (m_previewView == null || deviceInfo == null)
                 return;
-            m_previewView.SetRtspAddr(string.Format("rtsp://{0}:{1}/", deviceInfo.IPADDR, deviceInfo.RtspPort));
+            m_previewView.SetRtspAddr(deviceInfo.RtspPort == 0 ? string.Format("rtsp://{0}/", deviceInfo.IPADDR)
+                : string.Format("rtsp://{0}:{1}/", deviceInfo.IPADDR, deviceInfo.RtspPort));
             m_previewView.IsPreView(true);
         }
 
@@ -359,25 +360,28 @@ namespace DeviceManager
                 LIST_DEVICEINFO deviceInfo = new LIST_DEVICEINFO
                 {
                     IPADDR = (string)item["ip"],
+                    MACADDR = "",
                     HTTPPort = (int)item["port"],
                     nHttpType = (int)item["httpType"],
                     ID = (string)item["id"],
                     strPasswd = (string)item["passwd"],
                 };
                 deviceInfo.mDeviceData.vend[2] = (byte)item["type"];
+                if (deviceInfo.mDeviceData.vend[2] >= (byte)DEVICE_TYPE.AIBOX)
+                    deviceInfo.mDeviceData.vend[(int)IDX.Vendor] = (byte)Vendor.ASUS_AIBOX;
                 list.Add(deviceInfo);
             }
             return list;
         }
 
         /// <summary>Changes the device list file (DeviceEditor), and the shown list in FILE_LIST mode.</summary>
-        void ChangeDeviceList(LIST_DEVICEINFO deviceInfo, bool bRemove, bool bAdd)
+        void ChangeDeviceList(LIST_DEVICEINFO removeInfo, LIST_DEVICEINFO addInfo)
         {
             List<LIST_DEVICEINFO> list = LoadDeviceListFile();
-            if (bRemove)
-                list.RemoveAll(x => x.IPADDR == deviceInfo.IPADDR);
-            if (bAdd)
-                list.Add(deviceInfo);
+            if (removeInfo != null)
+                list.RemoveAll(x => x.IPADDR == removeInfo.IPADDR && x.HTTPPort == removeInfo.HTTPPort);
+            if (addInfo != null)
+                list.Add(addInfo);
 
             File.WriteAllText(DEVICE_LIST_FILE, new JArray(list.Select(x => new JObject
             {
@@ -395,17 +399,17 @@ namespace DeviceManager
 
         public void AddDeviceList(LIST_DEVICEINFO deviceInfo)
         {
-            ChangeDeviceList(deviceInfo, false, true);
+            ChangeDeviceList(null, deviceInfo);
         }
 
         public void DelDeviceList(LIST_DEVICEINFO deviceInfo)
         {
-            ChangeDeviceList(deviceInfo, true, false);
+            ChangeDeviceList(deviceInfo, null);
         }
 
         public void EditDeviceList(LIST_DEVICEINFO deviceInfo)
         {
-            ChangeDeviceList(deviceInfo, true, true);
+            ChangeDeviceList(LV_DeviceList.SelectedItem as LIST_DEVICEINFO, deviceInfo);
         }
 
         public void SendClose(VIEWTYPE viewType)

@@ -94,12 +94,12 @@ namespace DeviceManager.View
             TB_NTPSyncAddr.Text = "POOL.NTP.ORG";
             for (int i = 0; i < 12; i++)
             {
-                cb_time_hour.Items.Add(i + 1);
+                cb_time_hour.Items.Add(i);
             }
 
-            for (int i = 0; i < 59; i++)
+            for (int i = 0; i < 60; i++)
             {
-                cb_time_min.Items.Add(i + 1);
+                cb_time_min.Items.Add(i);
             }
 
             cb_time_ampm.Items.Add("am");
@@ -117,18 +117,18 @@ namespace DeviceManager.View
             int nCurMin = DateTime.Now.Minute;
             int nCurHour = DateTime.Now.Hour;
 
-            if (nCurHour > 12)
+            if (nCurHour >= 12)
             {
-                cb_time_hour.SelectedIndex = nCurHour - 12 - 1;
+                cb_time_hour.SelectedIndex = nCurHour - 12;
                 cb_time_ampm.SelectedIndex = 1;
             }
             else
             {
-                cb_time_hour.SelectedIndex = nCurHour - 1;
+                cb_time_hour.SelectedIndex = nCurHour;
                 cb_time_ampm.SelectedIndex = 0;
             }
 
-            cb_time_min.SelectedIndex = nCurMin - 1;
+            cb_time_min.SelectedIndex = nCurMin;
 
             dp_time_calander.SelectedDate = DateTime.Now;
         }
@@ -368,7 +368,7 @@ namespace DeviceManager.View
                     dateTime = new DateTime(nYear, nMonth, nDay, nHour, nMinute, 0);
 
 
-                    if (nHour > 12)
+                    if (nHour >= 12)
                     {
                         nHour -= 12;
                         cb_time_ampm.SelectedIndex = 1;
@@ -382,7 +382,7 @@ namespace DeviceManager.View
                 {
                     if (strRawTimeToken[2].ToLower().Equals("pm"))
                     {
-                        dateTime = new DateTime(nYear, nMonth, nDay, nHour + 12, nMinute, 0);
+                        dateTime = new DateTime(nYear, nMonth, nDay, nHour % 12 + 12, nMinute, 0);
                         cb_time_ampm.SelectedIndex = 1;
                     }
                     else
@@ -392,8 +392,8 @@ namespace DeviceManager.View
                     }
                 }
 
-                cb_time_hour.SelectedIndex = nHour - 1;
-                cb_time_min.SelectedIndex = nMinute - 1;
+                cb_time_hour.SelectedIndex = nHour % 12;
+                cb_time_min.SelectedIndex = nMinute;
                 dp_time_calander.SelectedDate = dateTime;
 
             }
@@ -449,7 +449,7 @@ namespace DeviceManager.View
                         int month = deviceTime["mon"].ToObject<int>();
                         int day = deviceTime["mday"].ToObject<int>();
 
-                        if (hour > 12)
+                        if (hour >= 12)
                         {
                             hour -= 12;
                             cb_time_ampm.SelectedIndex = 1;
@@ -459,8 +459,8 @@ namespace DeviceManager.View
                             cb_time_ampm.SelectedIndex = 0;
                         }
 
-                        cb_time_hour.SelectedIndex = hour - 1;
-                        cb_time_min.SelectedIndex = min - 1;
+                        cb_time_hour.SelectedIndex = hour;
+                        cb_time_min.SelectedIndex = min;
                         dp_time_calander.SelectedDate = new DateTime(year, month, day);
                     }
 

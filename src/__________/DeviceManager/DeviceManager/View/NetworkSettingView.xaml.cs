@@ -185,7 +185,7 @@ namespace DeviceManager.View
         {
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (getType == HTTP_GET_CGI.SET_NETWORK_UPNP_STEP2_GET)
+                if (getType == HTTP_GET_CGI.SET_NETWORK_DDNS_STEP2_GET)
                 {
                     JObject json_result = deviceinfo.json_DeviceFromWeb_DDNS;
 
@@ -199,7 +199,7 @@ namespace DeviceManager.View
                     
                     TB_URL.Text = string.Format("HTTP://{0}.{1}", json_result["hostname"].ToString(), json_result["ddnssvr"].ToString());
                 }
-                else if (getType == HTTP_GET_CGI.SET_NETWORK_DDNS_STEP2_GET)
+                else if (getType == HTTP_GET_CGI.SET_NETWORK_UPNP_STEP2_GET)
                 {
                     JObject json_result = deviceinfo.json_DeviceFromWeb_UPNP;
 
