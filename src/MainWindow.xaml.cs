@@ -409,7 +409,7 @@ namespace DeviceManager
 
         public void EditDeviceList(LIST_DEVICEINFO deviceInfo)
         {
-            ChangeDeviceList(LV_DeviceList.SelectedItem as LIST_DEVICEINFO, deviceInfo);
+            ChangeDeviceList(LV_DeviceList.SelectedItem as LIST_DEVICEINFO ?? deviceInfo, deviceInfo);
         }
 
         public void SendClose(VIEWTYPE viewType)
