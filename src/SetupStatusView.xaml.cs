@@ -331,10 +331,10 @@ namespace DeviceManager.View
 
 
             bAudio = cbAudioIsUse.SelectedIndex;
-            if (!string.IsNullOrEmpty(cbMicVol.Text))
-                nInAudioVol = Convert.ToInt32(cbMicVol.Text);
-            if (!string.IsNullOrEmpty(cbSpeakerVol.Text))
-                nOutAudioVol = Convert.ToInt32(cbSpeakerVol.Text);
+            if (int.TryParse(cbMicVol.Text, out int nMicVol))
+                nInAudioVol = nMicVol;
+            if (int.TryParse(cbSpeakerVol.Text, out int nSpeakerVol))
+                nOutAudioVol = nSpeakerVol;
 
             if (nInAudioVol < 0)
                 nInAudioVol = 0;
@@ -352,7 +352,7 @@ namespace DeviceManager.View
 
                 if (arrDeviceList.Find(x => x.DeviceIP.Equals(deviceinfo.IPADDR)).CheckConnection.Contains("Not"))
                 {
-                    SetStatus(deviceinfo.IPADDR, string.Format("Pass"));
+                    SendMessage(deviceinfo.IPADDR, string.Format("Pass"), true);
                     continue;
                 }
 
@@ -398,22 +398,22 @@ namespace DeviceManager.View
                 }
             }
 
-            int[] nFpss = { Convert.ToInt32(strFPS0), Convert.ToInt32(strFPS1), Convert.ToInt32(strFPS2) };
+            string[] strFpss = { strFPS0, strFPS1, strFPS2 };
             for (int i = 0; i < 3; i++)
             {
-                if ((specData.nMinFps[i] > nFpss[i]) || (specData.nMaxFps[i] < nFpss[i]))
+                if (!int.TryParse(strFpss[i], out int nFps) || (specData.nMinFps[i] > nFps) || (specData.nMaxFps[i] < nFps))
                 {
-                    SendMessage(deviceinfo.IPADDR, string.Format("Not in Fps specification[{0}]", nFpss[i]), true);
+                    SendMessage(deviceinfo.IPADDR, string.Format("Not in Fps specification[{0}]", strFpss[i]), true);
                     return true;
                 }
             }
 
-            int[] nGops = { Convert.ToInt32(strGop0), Convert.ToInt32(strGop1), Convert.ToInt32(strGop2) };
+            string[] strGops = { strGop0, strGop1, strGop2 };
             for (int i = 0; i < 3; i++)
             {
-                if (specData.nMinGop[i] > nGops[i] || specData.nMaxGop[i] < nGops[i])
+                if (!int.TryParse(strGops[i], out int nGop) || specData.nMinGop[i] > nGop || specData.nMaxGop[i] < nGop)
                 {
-                    SendMessage(deviceinfo.IPADDR, string.Format("Not in Gop specification[{0}]", nGops[i]), true);
+                    SendMessage(deviceinfo.IPADDR, string.Format("Not in Gop specification[{0}]", strGops[i]), true);
                     return true;
                 }
             }
@@ -428,12 +428,12 @@ namespace DeviceManager.View
                 }
             }
 
-            int[] nAverageBitrates = { Convert.ToInt32(strAverageBitrate0), Convert.ToInt32(strAverageBitrate1), Convert.ToInt32(strAverageBitrate2) };
+            string[] strAverageBitrates = { strAverageBitrate0, strAverageBitrate1, strAverageBitrate2 };
             for (int i = 0; i < 3; i++)
             {
-                if ((specData.nMinAvarageBitrate[i] > nAverageBitrates[i]) || (specData.nMaxAvarageBitrate[i] < nAverageBitrates[i]))
+                if (!int.TryParse(strAverageBitrates[i], out int nAverageBitrate) || (specData.nMinAvarageBitrate[i] > nAverageBitrate) || (specData.nMaxAvarageBitrate[i] < nAverageBitrate))
                 {
-                    SendMessage(deviceinfo.IPADDR, string.Format("Not in Gop AvarageBitrate[{0}]", nAverageBitrates[i]), true);
+                    SendMessage(deviceinfo.IPADDR, string.Format("Not in Gop AvarageBitrate[{0}]", strAverageBitrates[i]), true);
                     return true;
                 }
             }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Security;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -241,7 +242,7 @@ namespace DeviceManager.Interface
         {
             HttpClientHandler handler = new HttpClientHandler();
             handler.UseCookies = false;
-            handler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => true;
+            handler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => errors == SslPolicyErrors.None;
             if (sender.httpAuth != HTTP_AUTH.NO)
             {
                 handler.Credentials = new NetworkCredential(sender.strID, sender.strPasswd);

@@ -6,8 +6,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DeviceManager.Tests
@@ -165,6 +169,46 @@ namespace DeviceManager.Tests
                 "admin", "1234", HTTP_TYPE.GET, "", "");
             Assert.Contains("return_code=0", answer);
             Assert.Equal("New-pass1", camera.Password);
+        }
+
+        [Fact]
+        public async Task HttpsDeviceWhoseCertificateIsNotTrusted_IsNotAnswered()
+        {
+            using RSA key = RSA.Create(2048);
+            CertificateRequest request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            SubjectAlternativeNameBuilder names = new SubjectAlternativeNameBuilder();
+            names.AddIpAddress(IPAddress.Loopback);
+            request.CertificateExtensions.Add(names.Build());
+            using X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task server = Task.Run(() =>
+            {
+                using TcpClient client = listener.AcceptTcpClient();
+                using SslStream tls = new SslStream(client.GetStream());
+                try
+                {
+                    tls.AuthenticateAsServer(certificate);
+                    byte[] buffer = new byte[4096];
+                    string head = "";
+                    int read;
+                    while (!head.Contains("\r\n\r\n") && (read = tls.Read(buffer, 0, buffer.Length)) > 0)
+                        head += Encoding.ASCII.GetString(buffer, 0, read);
+                    tls.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok"));
+                }
+                catch (Exception)
+                {
+                    // the client refused the certificate
+                }
+            });
+
+            string result = "";
+            bool bAnswered = HttpConnector.HttpInterfaceRun(Json("https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/api/aibox/network/port", HTTP_TYPE.GET, null), ref result);
+            await server;
+            listener.Stop();
+            Assert.False(bAnswered, result);
+            Assert.StartsWith("FAIL : ", result);
         }
 
         [Fact]

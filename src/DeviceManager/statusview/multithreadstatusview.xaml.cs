@@ -166,6 +166,10 @@ namespace DeviceManager.View
                 threadJobList[loop].Join();
             }
 
+            Application.Current.Dispatcher.BeginInvoke(new Action(delegate {
+                btn_Corfirm.IsEnabled = true;
+            }));
+
         }
 
         public void AiBridgeFwUpdateThreadRun(LIST_DEVICEINFO deviceInfo)
@@ -204,11 +208,20 @@ namespace DeviceManager.View
                     btn_Corfirm.IsEnabled = true;
                     FileLoadStaus.Text = "Firmware update ready failed.";
                 }));
+                _resourcePool.Release();
                 return;
             }
 
             
-            JObject firmwareUpdateJson = JObject.Parse(strReceiveBody);
+            JObject firmwareUpdateJson = null;
+            try
+            {
+                firmwareUpdateJson = JObject.Parse(strReceiveBody);
+            }
+            catch
+            {
+                // not JSON: reported below
+            }
             if (firmwareUpdateJson == null)
             {
                 SetStatus(deviceInfo.IPADDR, "Firmware Update Ready Fail - The json data received is invalid.");
@@ -216,6 +229,7 @@ namespace DeviceManager.View
                     btn_Corfirm.IsEnabled = true;
                     FileLoadStaus.Text = "Firmware update ready failed.";
                 }));
+                _resourcePool.Release();
                 return;
             }
 
@@ -228,6 +242,7 @@ namespace DeviceManager.View
                     btn_Corfirm.IsEnabled = true;
                     FileLoadStaus.Text = "Firmware update ready failed.";
                 }));
+                _resourcePool.Release();
                 return;
             }
 
@@ -295,6 +310,7 @@ namespace DeviceManager.View
             if(!bRet)
             {
                 SetStatus(deviceInfo.IPADDR, strReceiveBody);
+                _resourcePool.Release();
                 return;
             }
 
@@ -325,6 +341,7 @@ namespace DeviceManager.View
             if (!bRet)
             {
                 SetStatus(deviceInfo.IPADDR, strReceiveBody);
+                _resourcePool.Release();
                 return;
             }
 
@@ -350,6 +367,14 @@ namespace DeviceManager.View
             {
 
                 bRet = HttpConnector.HttpInterfaceRun(senderModel, ref strReceiveBody);
+                try
+                {
+                    if (bRet) firmwareUpdateJson = JObject.Parse(strReceiveBody);
+                }
+                catch
+                {
+                    bRet = false; // not JSON, e.g. while the device restarts
+                }
 
                 if(!bRet)
                 {
@@ -362,7 +387,6 @@ namespace DeviceManager.View
                     continue;
                 }
 
-                firmwareUpdateJson = JObject.Parse(strReceiveBody);
                 JToken progress = firmwareUpdateJson["progress"];
                 if (progress == null)
                     break;
@@ -377,6 +401,7 @@ namespace DeviceManager.View
                         btn_Corfirm.IsEnabled = true;
                         FileLoadStaus.Text = "Firmware update failed.";
                     }));
+                    _resourcePool.Release();
                     return;
                 }
 
@@ -397,6 +422,7 @@ namespace DeviceManager.View
             if (!bRet)
             {
                 SetStatus(deviceInfo.IPADDR, strReceiveBody);
+                _resourcePool.Release();
                 return;
             }
 
@@ -420,6 +446,7 @@ namespace DeviceManager.View
             if (!bRet)
             {
                 SetStatus(deviceInfo.IPADDR, strReceiveBody);
+                _resourcePool.Release();
                 return;
             }
 
@@ -467,11 +494,20 @@ namespace DeviceManager.View
                     btn_Corfirm.IsEnabled = true;
                     FileLoadStaus.Text = "Firmware update ready failed.";
                 }));
+                _resourcePool.Release();
                 return;
             }
 
 
-            JObject firmwareUpdateJson = JObject.Parse(strReceiveBody);
+            JObject firmwareUpdateJson = null;
+            try
+            {
+                firmwareUpdateJson = JObject.Parse(strReceiveBody);
+            }
+            catch
+            {
+                // not JSON: reported below
+            }
             if (firmwareUpdateJson == null)
             {
                 SetStatus(deviceInfo.IPADDR, "Firmware Update Ready Fail - The json data received is invalid.");
@@ -479,6 +515,7 @@ namespace DeviceManager.View
                     btn_Corfirm.IsEnabled = true;
                     FileLoadStaus.Text = "Firmware update ready failed.";
                 }));
+                _resourcePool.Release();
                 return;
             }
 
@@ -491,6 +528,7 @@ namespace DeviceManager.View
                     btn_Corfirm.IsEnabled = true;
                     FileLoadStaus.Text = "Firmware update ready failed.";
                 }));
+                _resourcePool.Release();
                 return;
             }
 
@@ -558,6 +596,7 @@ namespace DeviceManager.View
             if(!bRet)
             {
                 SetStatus(deviceInfo.IPADDR, strReceiveBody);
+                _resourcePool.Release();
                 return;
             }
 
@@ -588,6 +627,7 @@ namespace DeviceManager.View
             if (!bRet)
             {
                 SetStatus(deviceInfo.IPADDR, strReceiveBody);
+                _resourcePool.Release();
                 return;
             }
 
@@ -612,6 +652,14 @@ namespace DeviceManager.View
             {
 
                 bRet = HttpConnector.HttpInterfaceRun(senderModel, ref strReceiveBody);
+                try
+                {
+                    if (bRet) firmwareUpdateJson = JObject.Parse(strReceiveBody);
+                }
+                catch
+                {
+                    bRet = false; // not JSON, e.g. while the device restarts
+                }
 
                 if(!bRet)
                 {
@@ -624,7 +672,6 @@ namespace DeviceManager.View
                     continue;
                 }
 
-                firmwareUpdateJson = JObject.Parse(strReceiveBody);
                 JToken progress = firmwareUpdateJson["progress"];
                 if (progress == null)
                     break;
@@ -639,6 +686,7 @@ namespace DeviceManager.View
                         btn_Corfirm.IsEnabled = true;
                         FileLoadStaus.Text = "Firmware update failed.";
                     }));
+                    _resourcePool.Release();
                     return;
                 }
                 SetStatus(deviceInfo.IPADDR, string.Format("Firmware Updating - {0}%", nprogress));
@@ -648,6 +696,7 @@ namespace DeviceManager.View
             if (!bRet)
             {
                 SetStatus(deviceInfo.IPADDR, strReceiveBody);
+                _resourcePool.Release();
                 return;
             }
 
@@ -671,6 +720,7 @@ namespace DeviceManager.View
             if (!bRet)
             {
                 SetStatus(deviceInfo.IPADDR, strReceiveBody);
+                _resourcePool.Release();
                 return;
             }
 
@@ -711,6 +761,7 @@ namespace DeviceManager.View
             string Uri;
             Uri = string.Format("{0}://{1}:{2}", Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
             HttpConnector.HttpDeviceInfo2(HTTP_GET_CGI.SET_DVR_FIRMWARE_UPGRADE_LOGIN, Uri, "", mainWindow.GetAccountID(deviceInfo), mainWindow.GetAccountPass(deviceInfo), HTTP_TYPE.POST, loginJson.ToString(), deviceInfo.strLoginISESSIONID);
+            _resourcePool.Release();
 
         }
 
@@ -751,6 +802,7 @@ namespace DeviceManager.View
             if (!bRet)
             {
                 SetStatus(deviceInfo.IPADDR, strReceiveBody);
+                _resourcePool.Release();
                 return;
             }
 
@@ -765,6 +817,7 @@ namespace DeviceManager.View
                     btn_Corfirm.IsEnabled = true;
                     FileLoadStaus.Text = "Firmware update failed.";
                 }));
+                _resourcePool.Release();
                 return;
             }
 
@@ -774,6 +827,8 @@ namespace DeviceManager.View
             if (message == null || status == null || !message.ToString().Equals("Success") || status.ToObject<int>() != 200)
             {
                 mainWindow.LogView(LOGLEVEL.ERROR, "IPSETUP", deviceInfo.IPADDR, "Login process failed for camera setup");
+                SetStatus(deviceInfo.IPADDR, "FAIL");
+                _resourcePool.Release();
                 return;
             }
 
@@ -791,6 +846,7 @@ namespace DeviceManager.View
             if (!bRet)
             {
                 SetStatus(deviceInfo.IPADDR, strReceiveBody);
+                _resourcePool.Release();
                 return;
             }
 
@@ -809,6 +865,7 @@ namespace DeviceManager.View
                         btn_Corfirm.IsEnabled = true;
                         FileLoadStaus.Text = "Firmware update failed.";
                     }));
+                    _resourcePool.Release();
                     return;
                 }
             }
@@ -819,6 +876,7 @@ namespace DeviceManager.View
                     btn_Corfirm.IsEnabled = true;
                     FileLoadStaus.Text = "Firmware update failed.";
                 }));
+                _resourcePool.Release();
                 return;
             }
 
@@ -840,6 +898,7 @@ namespace DeviceManager.View
             if (!bRet)
             {
                 SetStatus(deviceInfo.IPADDR, strReceiveBody);
+                _resourcePool.Release();
                 return;
             }
 
@@ -854,6 +913,7 @@ namespace DeviceManager.View
                     btn_Corfirm.IsEnabled = true;
                     FileLoadStaus.Text = "Firmware update failed.";
                 }));
+                _resourcePool.Release();
                 return;
             }
 

@@ -57,6 +57,7 @@ namespace DeviceManager.View
                 return;
 
             ControlReset();
+            m_selectedDeviceinfo = null;
 
             if(selectedDeviceinfo.mDeviceData.vend != null && selectedDeviceinfo.mDeviceData.vend[2] == 0)
             {

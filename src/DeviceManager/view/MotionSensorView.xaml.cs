@@ -70,6 +70,7 @@ namespace DeviceManager.View
             {
                 return;
             }
+            m_selectedDeviceinfo = null;
             if (selectedDeviceinfo.mDeviceData.vend == null || selectedDeviceinfo.mDeviceData.vend[2] != 0)
                 return;
             m_selectedDeviceinfo = selectedDeviceinfo;

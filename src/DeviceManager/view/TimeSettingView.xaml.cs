@@ -191,9 +191,18 @@ namespace DeviceManager.View
                     return;
                 }
 
+                JObject retInfo;
+                try
+                {
+                    retInfo = JObject.Parse(strRetData);
+                }
+                catch
+                {
+                    return;
+                }
+
                 AiDeviceSetupInfo(strRetData);
 
-                JObject retInfo = JObject.Parse(strRetData);
                 JToken retToken = retInfo["datefmt"];
                 if (retToken != null)
                 {
@@ -314,7 +323,15 @@ namespace DeviceManager.View
         {
             JToken tempToken = null;
 
-            JObject result = JObject.Parse(strRetData);
+            JObject result;
+            try
+            {
+                result = JObject.Parse(strRetData);
+            }
+            catch
+            {
+                return;
+            }
             tempToken = result["datetime"];
             if (null == tempToken)
                 return;
@@ -727,7 +744,7 @@ namespace DeviceManager.View
                 strTime = "%l:%M:%S %p";
             }
 
-            string[] szToken = szTimezone[nTimezoneIndex].Split(new char[] { ' ' });
+            string[] szToken = nTimezoneIndex < 0 ? new string[0] : szTimezone[nTimezoneIndex].Split(new char[] { ' ' });
             if (szToken.Length == 2)
             {
                 strTimeZone = szToken[1];
@@ -826,7 +843,7 @@ namespace DeviceManager.View
                 strTime = "%l:%M:%S %p";
             }
 
-            String[] szToken = szTimezone[nTimezoneIndex].Split(new char[] { ' ' });
+            String[] szToken = nTimezoneIndex < 0 ? new String[0] : szTimezone[nTimezoneIndex].Split(new char[] { ' ' });
             if (szToken.Length == 2)
             {
                 strTimeZone = szToken[1];

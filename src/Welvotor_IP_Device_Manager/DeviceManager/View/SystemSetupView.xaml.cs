@@ -238,7 +238,15 @@ namespace DeviceManager.View
                     return;
                 }
 
-                JObject VRes = JObject.Parse(strResult);
+                JObject VRes = null;
+                try
+                {
+                    VRes = JObject.Parse(strResult);
+                }
+                catch
+                {
+                    // not JSON: reported below
+                }
                 if (null == VRes)
                 {
                     MessageBox.Show("SystemDB Down Ready Fail - The json data received is invalid.");
@@ -258,7 +266,7 @@ namespace DeviceManager.View
                     m_selectedDeviceinfo.IPADDR, m_selectedDeviceinfo.HTTPPort,
                     data);
 
-                HttpConnector.HttpInterfaceRun(
+                if (!HttpConnector.HttpInterfaceRun(
                     new HttpSenderModel
                     {
                         type = reqType,
@@ -271,7 +279,11 @@ namespace DeviceManager.View
                         httpConType = HTTP_CONTYPE.NON,
                         httpAuth = HTTP_AUTH.DIGEST,
                         strCookie = null
-                    }, ref savebuffer);
+                    }, ref savebuffer))
+                {
+                    MessageBox.Show(string.Format("SystemDB Down Fail! {0}", System.Text.Encoding.UTF8.GetString(savebuffer)));
+                    return;
+                }
 
                 string strSaveFileName = string.Format("db_{0}_{1}.ndb", m_selectedDeviceinfo.SWVer, DateTime.Now.ToString("yyyyMMdd_HHmmss"));
 

@@ -57,7 +57,7 @@ namespace DeviceManager.View
 
         private void IPtextGatewayText1_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
-            int ip_0 = int.Parse(IPtextIPAddr.text1.Text);
+            int.TryParse(IPtextIPAddr.text1.Text, out int ip_0);
 
             if (ip_0 >= 1 && ip_0 <= 126) //a class
             {
@@ -89,7 +89,7 @@ namespace DeviceManager.View
 
         private void IPtextSubnetText1_GotKeyboardFocus ( object sender, KeyboardFocusChangedEventArgs e )
         {
-            int ip_0 = int.Parse(IPtextIPAddr.text1.Text);
+            int.TryParse(IPtextIPAddr.text1.Text, out int ip_0);
 
             if (ip_0 >= 1 && ip_0 <= 126) //a class
             {
@@ -535,7 +535,15 @@ namespace DeviceManager.View
                 return;
             }
 
-            json_post = JObject.Parse(strRetData);
+            try
+            {
+                json_post = JObject.Parse(strRetData);
+            }
+            catch
+            {
+                IPChangeStatus(deviceInfo.MACADDR, string.Format("FAIL : Network Information acqusition failure"));
+                return;
+            }
 
             jsonToken_Message = json_post["message"];
             jsonToken_Status = json_post["status"];
@@ -621,7 +629,16 @@ namespace DeviceManager.View
                 return;
             }
 
-            JObject json = JObject.Parse(strRetData);
+            JObject json;
+            try
+            {
+                json = JObject.Parse(strRetData);
+            }
+            catch
+            {
+                IPChangeStatus(deviceInfo.MACADDR, "FAIL : Network Information Jason failure");
+                return;
+            }
             JToken jsonToken_eth0 = json["eth0"];
             if (jsonToken_eth0 == null)
             {
@@ -640,7 +657,7 @@ namespace DeviceManager.View
             if (jsonToken_eth0["subnet"] != null) jsonToken_eth0["subnet"] = changeInfo.strSubNetmask;
 
             strURI = string.Format("{0}://{1}:{2}/{3}", Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(Interface.HTTP_GET_CGI.SET_ADBOX_IPADDR));
-            HttpConnector.HttpInterfaceRun(new HttpSenderModel
+            bool bRet = HttpConnector.HttpInterfaceRun(new HttpSenderModel
             {
                 type = HTTP_GET_CGI.SET_ADBOX_IPADDR
                 ,
@@ -663,7 +680,7 @@ namespace DeviceManager.View
                 nTimeOutTime = 2000
             }, ref strRetData);
 
-            if (deviceInfo.IPADDR.Equals(deviceInfo.strNewIP))
+            if (bRet)
             {
                 IPChangeStatus(deviceInfo.MACADDR, "ip change successful");
             }
@@ -841,7 +858,15 @@ namespace DeviceManager.View
             {
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    JObject json = JObject.Parse(strRetData);
+                    JObject json;
+                    try
+                    {
+                        json = JObject.Parse(strRetData);
+                    }
+                    catch
+                    {
+                        return;
+                    }
                     if (json["https"] != null) deviceInfo.HTTPPort = json["https"].ToObject<int>();
                     if (json["rtsp"] != null) deviceInfo.RtspPort = json["rtsp"].ToObject<int>();
 
@@ -1065,7 +1090,16 @@ namespace DeviceManager.View
                 return;
             }
 
-            JObject json = JObject.Parse(strRetData);
+            JObject json;
+            try
+            {
+                json = JObject.Parse(strRetData);
+            }
+            catch
+            {
+                SendMessage(deviceInfo.IPADDR, "FAIL : Network Information Jason failure", true);
+                return;
+            }
             if (json["https"] != null) json["https"] = deviceInfo.nToHttpPort;
             if (json["rtsp"] != null) json["rtsp"] = deviceInfo.nToRtspPort;
 
