@@ -222,7 +222,8 @@ namespace DeviceManager
             }
         }
 
-        static JObject TryParse(string strBody)
+        /// <summary>The JSON object of an answer, or null when the answer is not one.</summary>
+        internal static JObject TryParse(string strBody)
         {
             try
             {

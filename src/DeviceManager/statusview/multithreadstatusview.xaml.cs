@@ -213,15 +213,7 @@ namespace DeviceManager.View
             }
 
             
-            JObject firmwareUpdateJson = null;
-            try
-            {
-                firmwareUpdateJson = JObject.Parse(strReceiveBody);
-            }
-            catch
-            {
-                // not JSON: reported below
-            }
+            JObject firmwareUpdateJson = MainWindow.TryParse(strReceiveBody);
             if (firmwareUpdateJson == null)
             {
                 SetStatus(deviceInfo.IPADDR, "Firmware Update Ready Fail - The json data received is invalid.");
@@ -367,14 +359,8 @@ namespace DeviceManager.View
             {
 
                 bRet = HttpConnector.HttpInterfaceRun(senderModel, ref strReceiveBody);
-                try
-                {
-                    if (bRet) firmwareUpdateJson = JObject.Parse(strReceiveBody);
-                }
-                catch
-                {
-                    bRet = false; // not JSON, e.g. while the device restarts
-                }
+                firmwareUpdateJson = bRet ? MainWindow.TryParse(strReceiveBody) : null;
+                bRet = firmwareUpdateJson != null; // an answer that is not JSON (e.g. while the device restarts) is tried again
 
                 if(!bRet)
                 {
@@ -499,15 +485,7 @@ namespace DeviceManager.View
             }
 
 
-            JObject firmwareUpdateJson = null;
-            try
-            {
-                firmwareUpdateJson = JObject.Parse(strReceiveBody);
-            }
-            catch
-            {
-                // not JSON: reported below
-            }
+            JObject firmwareUpdateJson = MainWindow.TryParse(strReceiveBody);
             if (firmwareUpdateJson == null)
             {
                 SetStatus(deviceInfo.IPADDR, "Firmware Update Ready Fail - The json data received is invalid.");
@@ -652,14 +630,8 @@ namespace DeviceManager.View
             {
 
                 bRet = HttpConnector.HttpInterfaceRun(senderModel, ref strReceiveBody);
-                try
-                {
-                    if (bRet) firmwareUpdateJson = JObject.Parse(strReceiveBody);
-                }
-                catch
-                {
-                    bRet = false; // not JSON, e.g. while the device restarts
-                }
+                firmwareUpdateJson = bRet ? MainWindow.TryParse(strReceiveBody) : null;
+                bRet = firmwareUpdateJson != null; // an answer that is not JSON (e.g. while the device restarts) is tried again
 
                 if(!bRet)
                 {

@@ -191,15 +191,9 @@ namespace DeviceManager.View
                     return;
                 }
 
-                JObject retInfo;
-                try
-                {
-                    retInfo = JObject.Parse(strRetData);
-                }
-                catch
-                {
+                JObject retInfo = MainWindow.TryParse(strRetData);
+                if (retInfo == null)
                     return;
-                }
 
                 AiDeviceSetupInfo(strRetData);
 
@@ -323,16 +317,8 @@ namespace DeviceManager.View
         {
             JToken tempToken = null;
 
-            JObject result;
-            try
-            {
-                result = JObject.Parse(strRetData);
-            }
-            catch
-            {
-                return;
-            }
-            tempToken = result["datetime"];
+            JObject result = MainWindow.TryParse(strRetData);
+            tempToken = result?["datetime"];
             if (null == tempToken)
                 return;
 

@@ -238,15 +238,7 @@ namespace DeviceManager.View
                     return;
                 }
 
-                JObject VRes = null;
-                try
-                {
-                    VRes = JObject.Parse(strResult);
-                }
-                catch
-                {
-                    // not JSON: reported below
-                }
+                JObject VRes = MainWindow.TryParse(strResult);
                 if (null == VRes)
                 {
                     MessageBox.Show("SystemDB Down Ready Fail - The json data received is invalid.");

@@ -535,11 +535,8 @@ namespace DeviceManager.View
                 return;
             }
 
-            try
-            {
-                json_post = JObject.Parse(strRetData);
-            }
-            catch
+            json_post = MainWindow.TryParse(strRetData);
+            if (json_post == null)
             {
                 IPChangeStatus(deviceInfo.MACADDR, string.Format("FAIL : Network Information acqusition failure"));
                 return;
@@ -629,12 +626,8 @@ namespace DeviceManager.View
                 return;
             }
 
-            JObject json;
-            try
-            {
-                json = JObject.Parse(strRetData);
-            }
-            catch
+            JObject json = MainWindow.TryParse(strRetData);
+            if (json == null)
             {
                 IPChangeStatus(deviceInfo.MACADDR, "FAIL : Network Information Jason failure");
                 return;
@@ -858,15 +851,9 @@ namespace DeviceManager.View
             {
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    JObject json;
-                    try
-                    {
-                        json = JObject.Parse(strRetData);
-                    }
-                    catch
-                    {
+                    JObject json = MainWindow.TryParse(strRetData);
+                    if (json == null)
                         return;
-                    }
                     if (json["https"] != null) deviceInfo.HTTPPort = json["https"].ToObject<int>();
                     if (json["rtsp"] != null) deviceInfo.RtspPort = json["rtsp"].ToObject<int>();
 
@@ -1090,12 +1077,8 @@ namespace DeviceManager.View
                 return;
             }
 
-            JObject json;
-            try
-            {
-                json = JObject.Parse(strRetData);
-            }
-            catch
+            JObject json = MainWindow.TryParse(strRetData);
+            if (json == null)
             {
                 SendMessage(deviceInfo.IPADDR, "FAIL : Network Information Jason failure", true);
                 return;
