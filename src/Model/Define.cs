@@ -39,8 +39,7 @@ namespace DeviceManager.Model
         public static string GetHttpType(int nHttpType)
         {
             string result = "http";
-            bool flag = nHttpType == 1;
-            if (flag)
+            if (nHttpType == (int)DEVICE_HTTP_TYPE.HTTPS)
             {
                 result = "https";
             }

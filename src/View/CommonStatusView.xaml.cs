@@ -184,7 +184,7 @@ namespace DeviceManager.View
             }
             else if (httpRequirType == HTTP_GET_CGI.SET_CAMERA_FACTORYDEFAOUT_Multi)
             {
-                if (deviceInfo.mDeviceData.vend[2] == 2 || deviceInfo.mDeviceData.vend[2] == 3)// aibox
+                if (deviceInfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBOX || deviceInfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBRIDGE)// aibox
                 {
                     HTTP_GET_CGI apiType = HTTP_GET_CGI.SET_AIBOX_SETUP_FACTORIDEFAULT;
 
@@ -217,7 +217,7 @@ namespace DeviceManager.View
                     else
                         SetStatus(deviceInfo.IPADDR, "Complete", true);
                 }
-                else if (deviceInfo.mDeviceData.vend[2] == 1)// nvr
+                else if (deviceInfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.NVR)// nvr
                 {
                     TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0);
 
@@ -244,7 +244,7 @@ namespace DeviceManager.View
             }
             else if (httpRequirType == HTTP_GET_CGI.SET_CAMERA_REBOOTING_Multi)
             {
-                if (deviceInfo.mDeviceData.vend[2] == 2 || deviceInfo.mDeviceData.vend[2] == 3)// aibox
+                if (deviceInfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBOX || deviceInfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBRIDGE)// aibox
                 {
                     HTTP_GET_CGI apiType = HTTP_GET_CGI.SET_AIBOX_SETUP_REBOOT;
 
@@ -273,7 +273,7 @@ namespace DeviceManager.View
                     else
                         SetStatus(deviceInfo.IPADDR, "Complete", true);
                 }
-                else if (deviceInfo.mDeviceData.vend[2] == 1)// nvr
+                else if (deviceInfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.NVR)// nvr
                 {
                     TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0);
 

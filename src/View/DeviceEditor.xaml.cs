@@ -34,7 +34,7 @@ namespace DeviceManager.View
 
             Tv_ItemIP.Text = selectedDeviceinfo.IPADDR; 
 
-            if (selectedDeviceinfo.nHttpType == 0)
+            if (selectedDeviceinfo.nHttpType == (int)DEVICE_HTTP_TYPE.HTTP)
             {
                 this.rb_itemHTTP.IsChecked = true;
             }
@@ -42,15 +42,15 @@ namespace DeviceManager.View
             {
                 this.rb_itemHTTP.IsChecked = false;
             }
-            if (selectedDeviceinfo.mDeviceData.vend[2] == 0)
+            if (selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_TYPE.CAMERA)
             {
                 this.rb_DeviceType_CAMERA.IsChecked = true;
             }
-            else   if (selectedDeviceinfo.mDeviceData.vend[2] == 1)
+            else   if (selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_TYPE.NVR)
             {
                 this.rb_DeviceType_DVR.IsChecked = true;
             }
-            else if (selectedDeviceinfo.mDeviceData.vend[2] == 2 || selectedDeviceinfo.mDeviceData.vend[2] == 3)
+            else if (selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_TYPE.AIBOX || selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_TYPE.AIBRIDGE)
             {
                 this.rb_DeviceType_AIBOX.IsChecked = true;
             }
@@ -95,7 +95,7 @@ namespace DeviceManager.View
 
             Tv_ItemIP.Text = selectedDeviceinfo.IPADDR;
 
-            if (selectedDeviceinfo.nHttpType == 0)
+            if (selectedDeviceinfo.nHttpType == (int)DEVICE_HTTP_TYPE.HTTP)
             {
                 this.rb_itemHTTP.IsChecked = true;
             }
@@ -103,15 +103,15 @@ namespace DeviceManager.View
             {
                 this.rb_itemHTTP.IsChecked = false;
             }
-            if (selectedDeviceinfo.mDeviceData.vend[2] == 0)
+            if (selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_TYPE.CAMERA)
             {
                 this.rb_DeviceType_CAMERA.IsChecked = true;
             }
-            else if (selectedDeviceinfo.mDeviceData.vend[2] == 1)
+            else if (selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_TYPE.NVR)
             {
                 this.rb_DeviceType_DVR.IsChecked = true;
             }
-            else if (selectedDeviceinfo.mDeviceData.vend[2] == 2 || selectedDeviceinfo.mDeviceData.vend[2] == 3)
+            else if (selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_TYPE.AIBOX || selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_TYPE.AIBRIDGE)
             {
                 this.rb_DeviceType_AIBOX.IsChecked = true;
             }
@@ -147,26 +147,26 @@ namespace DeviceManager.View
             item.strPasswd = Tv_ItemPasswd.Password ;
             if(rb_itemHTTP.IsChecked == true)
             {
-                item.nHttpType = 0;
+                item.nHttpType = (int)DEVICE_HTTP_TYPE.HTTP;
             }
             else
             {
-                item.nHttpType = 1;
+                item.nHttpType = (int)DEVICE_HTTP_TYPE.HTTPS;
 
             }
 
 
             if (rb_DeviceType_CAMERA.IsChecked == true)
             {
-                item.mDeviceData.vend[2] = 0;
+                item.mDeviceData.vend[2] = (byte)DEVICE_TYPE.CAMERA;
 
             }else if (rb_DeviceType_DVR.IsChecked == true)
             {
-                item.mDeviceData.vend[2] = 1;
+                item.mDeviceData.vend[2] = (byte)DEVICE_TYPE.NVR;
             }
             else if (rb_DeviceType_AIBOX.IsChecked == true)
             {
-                item.mDeviceData.vend[2] = 2;
+                item.mDeviceData.vend[2] = (byte)DEVICE_TYPE.AIBOX;
             }
 
 

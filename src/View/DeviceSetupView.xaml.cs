@@ -59,7 +59,7 @@ namespace DeviceManager.View
             ControlReset();
             m_selectedDeviceinfo = null;
 
-            if(selectedDeviceinfo.mDeviceData.vend != null && selectedDeviceinfo.mDeviceData.vend[2] == 0)
+            if(selectedDeviceinfo.mDeviceData.vend != null && selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.CAMERA)
             {
                 m_selectedDeviceinfo = selectedDeviceinfo;
                 selectedDeviceinfo.SetupSpec.Clear();

@@ -57,7 +57,7 @@ namespace DeviceManager.View
             {
                 if (deviceData.DeviceMacAddr.Equals(strMacAddrs))
                 {
-                    if (deviceData.DeviceTargetIP.Equals(strIP) || (nNetworkType == 16 && deviceData.DeviceTargetIP.Equals("DHCP")))
+                    if (deviceData.DeviceTargetIP.Equals(strIP) || (nNetworkType == (int)Model.Define.NetworkType.DHCP && deviceData.DeviceTargetIP.Equals("DHCP")))
                     {
                         IPChangeStatus(strMacAddrs, "ip change successful");
                         break;

@@ -71,7 +71,7 @@ namespace DeviceManager.View
                 return;
             }
             m_selectedDeviceinfo = null;
-            if (selectedDeviceinfo.mDeviceData.vend == null || selectedDeviceinfo.mDeviceData.vend[2] != 0)
+            if (selectedDeviceinfo.mDeviceData.vend == null || selectedDeviceinfo.mDeviceData.vend[2] != (byte)Define.DEVICE_TYPE.CAMERA)
                 return;
             m_selectedDeviceinfo = selectedDeviceinfo;
             TimeSpan span = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0);

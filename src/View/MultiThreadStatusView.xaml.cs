@@ -82,7 +82,7 @@ namespace DeviceManager.View
 
             foreach (LIST_DEVICEINFO deviceInfo in m_arrCheckedList)
             {
-                if (deviceInfo.mDeviceData.vend[2] == 1)
+                if (deviceInfo.mDeviceData.vend[2] == (byte)Model.Define.DEVICE_TYPE.NVR)
                 {
                     Thread threadJob = new Thread(() => { FwUpdateDVRDeviceThreadRun(deviceInfo); });
                     threadJob.Start();
@@ -99,7 +99,7 @@ namespace DeviceManager.View
                 }
 
 
-                if (deviceInfo.mDeviceData.vend[2] == 0)
+                if (deviceInfo.mDeviceData.vend[2] == (byte)Model.Define.DEVICE_TYPE.CAMERA)
                 {
                     string[] strModelArr = deviceInfo.SWVer.Split('.');
                     if (strModelArr.Length == 0)
@@ -119,7 +119,7 @@ namespace DeviceManager.View
                         threadJobList.Add(threadJob);
                     }
                 }
-                else if (deviceInfo.mDeviceData.vend[2] == 2)
+                else if (deviceInfo.mDeviceData.vend[2] == (byte)Model.Define.DEVICE_TYPE.AIBOX)
                 {
                     string[] strModelArr = deviceInfo.SWVer.Split('.');
                     if (strModelArr.Length == 0)
@@ -139,7 +139,7 @@ namespace DeviceManager.View
                         threadJobList.Add(threadJob);
                     }
                 }
-                else if (deviceInfo.mDeviceData.vend[2] == 3)
+                else if (deviceInfo.mDeviceData.vend[2] == (byte)Model.Define.DEVICE_TYPE.AIBRIDGE)
                 {
                     string[] strModelArr = deviceInfo.SWVer.Split('.');
                     if (strModelArr.Length == 0)

@@ -27,7 +27,7 @@ namespace DeviceManager.View
             if (selectedDeviceinfo == null)
                 return;
 
-            if (selectedDeviceinfo.mDeviceData.vend == null || selectedDeviceinfo.mDeviceData.vend[2] != '\0')
+            if (selectedDeviceinfo.mDeviceData.vend == null || selectedDeviceinfo.mDeviceData.vend[2] != (byte)Define.DEVICE_TYPE.CAMERA)
                 return;
 
             m_selectedDeviceinfo = selectedDeviceinfo;

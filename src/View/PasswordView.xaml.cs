@@ -29,7 +29,7 @@ namespace DeviceManager.View
             if (m_selectedDeviceinfo == null)
                 return;
 
-            if (m_selectedDeviceinfo.mDeviceData.vend[2] == 1)
+            if (m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.NVR)
             {
                 TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1);
                 JObject loginJson = new JObject();
@@ -95,7 +95,7 @@ namespace DeviceManager.View
 
             string strQuery = "";
             string url = "";
-            if (m_selectedDeviceinfo.mDeviceData.vend[2] == 0)
+            if (m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.CAMERA)
             {
                 strQuery = string.Format("&usrcnt0=1&usrid0={0}&passwd0={1}&groupid0=ADMIN",
                 mainWindow.GetAccountID(m_selectedDeviceinfo), strChangedPassword);
@@ -108,7 +108,7 @@ namespace DeviceManager.View
                     url, strQuery, mainWindow.GetAccountID(m_selectedDeviceinfo),
                     mainWindow.GetAccountPass(m_selectedDeviceinfo), HTTP_TYPE.GET, "", "");
             }
-            else if (m_selectedDeviceinfo.mDeviceData.vend[2] == 1)
+            else if (m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.NVR)
             {
                 strQuery = string.Format("&pre_passwd={0}&passwd={1}",
                 mainWindow.GetAccountPass(m_selectedDeviceinfo), strChangedPassword);
@@ -121,11 +121,11 @@ namespace DeviceManager.View
                     url, strQuery, mainWindow.GetAccountID(m_selectedDeviceinfo),
                     mainWindow.GetAccountPass(m_selectedDeviceinfo), HTTP_TYPE.GET, "", "");
             }
-            else if(m_selectedDeviceinfo.mDeviceData.vend[2] == 2)
+            else if(m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBOX)
             {
                 AIBoxPasswordChange(m_selectedDeviceinfo, strChangedPassword);
             }
-            else if (m_selectedDeviceinfo.mDeviceData.vend[2] == 3)
+            else if (m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBRIDGE)
             {
 
                 AIBridgePasswordChange(m_selectedDeviceinfo, strChangedPassword);
@@ -562,7 +562,7 @@ namespace DeviceManager.View
                 string strQuery = "";
                 string url = "";
 
-                if (device.mDeviceData.vend[2] == 0)
+                if (device.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.CAMERA)
                 {
                     strQuery = string.Format("&usrcnt0=1&usrid0={0}&passwd0={1}&groupid0=ADMIN",
                     mainWindow.GetAccountID(device), strChangedPassword);
@@ -575,7 +575,7 @@ namespace DeviceManager.View
                         url, strQuery, mainWindow.GetAccountID(device),
                         mainWindow.GetAccountPass(device), HTTP_TYPE.GET, "", "");
                 }
-                else if (device.mDeviceData.vend[2] == 1)
+                else if (device.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.NVR)
                 {
                     strQuery = string.Format("&pre_passwd={0}&passwd={1}",
                     mainWindow.GetAccountPass(device), strChangedPassword);
@@ -588,11 +588,11 @@ namespace DeviceManager.View
                         url, strQuery, mainWindow.GetAccountID(device),
                         mainWindow.GetAccountPass(device), HTTP_TYPE.GET, "", "");
                 }
-                else if (device.mDeviceData.vend[2] == 2)
+                else if (device.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBOX)
                 {
                     AIBoxPasswordChange(device, strChangedPassword);
                 }
-                else if (device.mDeviceData.vend[2] == 3)
+                else if (device.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBRIDGE)
                 {
                     AIBridgePasswordChange(device, strChangedPassword);
                 }

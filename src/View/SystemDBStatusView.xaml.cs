@@ -70,17 +70,17 @@ namespace DeviceManager.View
             string url = string.Format("{0}://{1}:{2}", Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
             TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1);
 
-            if (deviceInfo.mDeviceData.vend[2] == 0 || deviceInfo.mDeviceData.vend[2] == 1)
+            if (deviceInfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.CAMERA || deviceInfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.NVR)
             {
                 // camera / NVR: the login answer carries the upload on (MainWindow)
                 JObject login = new JObject();
                 login.Add("userid", mainWindow.GetAccountID(deviceInfo));
                 login.Add("passwd", mainWindow.GetAccountPass(deviceInfo));
-                login.Add(deviceInfo.mDeviceData.vend[2] == 0 ? "timestamp" : "maxage", (long)t.TotalSeconds * 1000);
+                login.Add(deviceInfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.CAMERA ? "timestamp" : "maxage", (long)t.TotalSeconds * 1000);
                 JObject json = new JObject();
                 json.Add("login", login);
 
-                HTTP_GET_CGI type = deviceInfo.mDeviceData.vend[2] == 0 ? HTTP_GET_CGI.SET_SYSTEM_SETSYSTEMDATA_STEP1_LOGIN : HTTP_GET_CGI.SET_NVR_SYSTEMDB_IMPORT_LOGIN;
+                HTTP_GET_CGI type = deviceInfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.CAMERA ? HTTP_GET_CGI.SET_SYSTEM_SETSYSTEMDATA_STEP1_LOGIN : HTTP_GET_CGI.SET_NVR_SYSTEMDB_IMPORT_LOGIN;
                 HttpConnector.HttpDeviceInfo2(type, url, "", mainWindow.GetAccountID(deviceInfo), mainWindow.GetAccountPass(deviceInfo), HTTP_TYPE.POST, json.ToString(), deviceInfo.strLoginISESSIONID);
                 return;
             }

@@ -171,8 +171,8 @@ namespace DeviceManager.View
 
             TimeSpan span = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0);
 
-            if (m_selectedDeviceinfo.mDeviceData.vend[2] == 0)
-            {//ADBOX
+            if (m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.CAMERA)
+            {
                 JObject data = new JObject();
                 data.Add("userid", mainWindow.GetAccountID(m_selectedDeviceinfo));
                 data.Add("passwd", mainWindow.GetAccountPass(m_selectedDeviceinfo));
@@ -187,7 +187,7 @@ namespace DeviceManager.View
                     HTTP_TYPE.POST, jsonData.ToString(),"");
                 return;
             }
-            else if (m_selectedDeviceinfo.mDeviceData.vend[2] == 1)
+            else if (m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.NVR)
             {
                 //NVR
                 JObject data = new JObject();
@@ -204,8 +204,8 @@ namespace DeviceManager.View
                     HTTP_TYPE.POST, jsonData.ToString(), m_selectedDeviceinfo.strLoginISESSIONID);
                 return;
             }
-            else if (m_selectedDeviceinfo.mDeviceData.vend[2] == 2 //AIBOXE
-                || m_selectedDeviceinfo.mDeviceData.vend[2] == 3) //AIBOX
+            else if (m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBOX
+                || m_selectedDeviceinfo.mDeviceData.vend[2] == (byte)Define.DEVICE_TYPE.AIBRIDGE)
             {
                 string strResult = "";
                 HTTP_GET_CGI reqType = HTTP_GET_CGI.SET_ADBOX_SYSTEMDB_EXPORT_REQUEST;
