@@ -51,13 +51,7 @@ namespace DeviceManager.Interface
 
         public void GetDeviceListCallbackFunc(IntPtr pstDeviceInfo)
         {
-            long lptr;
-            if (true == System.Environment.Is64BitProcess)
-                lptr = pstDeviceInfo.ToInt64();
-            else
-                lptr = pstDeviceInfo.ToInt32();
-
-            DEVICE_INFO stDeviceInfo = (DEVICE_INFO)Marshal.PtrToStructure(new System.IntPtr(lptr), typeof(DEVICE_INFO));
+            DEVICE_INFO stDeviceInfo = (DEVICE_INFO)Marshal.PtrToStructure(pstDeviceInfo, typeof(DEVICE_INFO));
             mainWindow.AddDeviceInfoCallBack(stDeviceInfo);
         }
 

@@ -177,8 +177,7 @@ namespace DeviceManager.View
                 JObject jsonData = new JObject();
                 jsonData.Add("login", jsonMain);
 
-                string devIP = "";
-                devIP = string.Format("{0}://{1}:{2}", DeviceManager.Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
+                string devIP = string.Format("{0}://{1}:{2}", DeviceManager.Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
 
                 HttpConnector.HttpDeviceInfo(httpRequirType, devIP, "", mainWindow.GetAccountID(deviceInfo), mainWindow.GetAccountPass(deviceInfo), HTTP_TYPE.POST, jsonData.ToString(), "");
             }
@@ -229,15 +228,13 @@ namespace DeviceManager.View
                     JObject jsonData = new JObject();
                     jsonData.Add("login", jsonMain);
 
-                    string devIP = "";
-                    devIP = string.Format("{0}://{1}:{2}", DeviceManager.Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
+                    string devIP = string.Format("{0}://{1}:{2}", DeviceManager.Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
 
                     HttpConnector.HttpDeviceInfo2(HTTP_GET_CGI.SET_NVR_SYSTEM_SETUP_FACTORY_DEFAULT_LOGIN, devIP, "", mainWindow.GetAccountID(deviceInfo), mainWindow.GetAccountPass(deviceInfo), HTTP_TYPE.POST, jsonData.ToString(), deviceInfo.strLoginISESSIONID);
                 }
                 else// nvr 최신모델
                 {
-                    string devIP = "";
-                    devIP = string.Format("{0}://{1}:{2}", DeviceManager.Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
+                    string devIP = string.Format("{0}://{1}:{2}", DeviceManager.Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
 
                     HttpConnector.HttpDeviceInfo2(httpRequirType, devIP, "", mainWindow.GetAccountID(deviceInfo), mainWindow.GetAccountPass(deviceInfo), HTTP_TYPE.GET, "", "");
                 }
@@ -285,23 +282,20 @@ namespace DeviceManager.View
                     JObject jsonData = new JObject();
                     jsonData.Add("login", jsonMain);
 
-                    string devIP = "";
-                    devIP = string.Format("{0}://{1}:{2}", DeviceManager.Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
+                    string devIP = string.Format("{0}://{1}:{2}", DeviceManager.Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
 
                     HttpConnector.HttpDeviceInfo2(HTTP_GET_CGI.SET_NVR_SYSTEM_SETUP_REBOOT_LOGIN, devIP, "", mainWindow.GetAccountID(deviceInfo), mainWindow.GetAccountPass(deviceInfo), HTTP_TYPE.POST, jsonData.ToString(), deviceInfo.strLoginISESSIONID);
                 }
                 else//nvr 최신모델
                 {
-                    string devIP = "";
-                    devIP = string.Format("{0}://{1}:{2}", DeviceManager.Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
+                    string devIP = string.Format("{0}://{1}:{2}", DeviceManager.Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
 
                     HttpConnector.HttpDeviceInfo2(httpRequirType, devIP, "", mainWindow.GetAccountID(deviceInfo), mainWindow.GetAccountPass(deviceInfo), HTTP_TYPE.GET, "", "");
                 }
             }
             else
             {
-                string devIP = "";
-                devIP = string.Format("{0}://{1}:{2}", DeviceManager.Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
+                string devIP = string.Format("{0}://{1}:{2}", DeviceManager.Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
 
                 HttpConnector.HttpDeviceInfo2(httpRequirType, devIP, "", mainWindow.GetAccountID(deviceInfo), mainWindow.GetAccountPass(deviceInfo), HTTP_TYPE.GET, "", "");
             }

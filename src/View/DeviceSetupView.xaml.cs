@@ -64,8 +64,7 @@ namespace DeviceManager.View
                 m_selectedDeviceinfo = selectedDeviceinfo;
                 selectedDeviceinfo.SetupSpec.Clear();
 
-                string strUrl = "";
-                strUrl = string.Format($"{Define.GetHttpType(m_selectedDeviceinfo.nHttpType)}://{m_selectedDeviceinfo.IPADDR}:{m_selectedDeviceinfo.HTTPPort}");
+                string strUrl = $"{Define.GetHttpType(m_selectedDeviceinfo.nHttpType)}://{m_selectedDeviceinfo.IPADDR}:{m_selectedDeviceinfo.HTTPPort}";
 
                 HttpConnector.HttpDeviceInfo(
                         HTTP_GET_CGI.GET_CAPABILITY,

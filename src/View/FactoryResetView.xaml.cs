@@ -116,7 +116,7 @@ namespace DeviceManager.View
                 //검색이 안되었습니다.
                 if (strResult == null)
                 {
-                    string strError = string.Format("FAIL : Not Connected");
+                    string strError = "FAIL : Not Connected";
                     m_commonStatusView.SetStatus(deviceinfo.IPADDR, strError, true);
                 }
             }));

@@ -538,7 +538,7 @@ namespace DeviceManager.View
             json_post = MainWindow.TryParse(strRetData);
             if (json_post == null)
             {
-                IPChangeStatus(deviceInfo.MACADDR, string.Format("FAIL : Network Information acqusition failure"));
+                IPChangeStatus(deviceInfo.MACADDR, "FAIL : Network Information acqusition failure");
                 return;
             }
 
@@ -548,22 +548,22 @@ namespace DeviceManager.View
             if (jsonToken_Message == null || jsonToken_Status == null
                 || !jsonToken_Message.ToString().Equals("Success") || jsonToken_Status.ToObject<int>() != 200)
             {
-                mainWindow.LogView(LOGLEVEL.ERROR, "IPSETUP", deviceInfo.IPADDR, string.Format("FAIL : Network Information acqusition failure"));
-                IPChangeStatus(deviceInfo.MACADDR, string.Format("FAIL : Network Information acqusition failure"));
+                mainWindow.LogView(LOGLEVEL.ERROR, "IPSETUP", deviceInfo.IPADDR, "FAIL : Network Information acqusition failure");
+                IPChangeStatus(deviceInfo.MACADDR, "FAIL : Network Information acqusition failure");
                 return;
             }
 
             JToken jsonTokenData = json_post["data"];
             if( jsonTokenData == null)
             {
-                IPChangeStatus(deviceInfo.MACADDR, string.Format("FAIL : Network Information Jason failure"));
+                IPChangeStatus(deviceInfo.MACADDR, "FAIL : Network Information Jason failure");
                 return;
             }
 
             JToken jsonTokennetwork = jsonTokenData["data"]["ipv4"];
             if( jsonTokennetwork == null)
             {
-                IPChangeStatus(deviceInfo.MACADDR, string.Format("FAIL : Network Information Jason failure"));
+                IPChangeStatus(deviceInfo.MACADDR, "FAIL : Network Information Jason failure");
                 return;
             }
 
@@ -819,19 +819,7 @@ namespace DeviceManager.View
         private void GetAiBoxNetwork( LIST_DEVICEINFO deviceInfo )
         {
             string strRetData = "";
-            string strUri = string.Format("{0}://{1}:{2}/{3}", Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(Interface.HTTP_GET_CGI.SET_ADBOX_IPADDR));
-            HttpSenderModel stDeviceInfo = new HttpSenderModel();
-            stDeviceInfo.strUri = strUri;
-            stDeviceInfo.strID = mainWindow.GetAccountID(deviceInfo);
-            stDeviceInfo.strPasswd = mainWindow.GetAccountPass(deviceInfo);
-            stDeviceInfo.httpType = HTTP_TYPE.GET;
-            stDeviceInfo.HeaderTable = null;
-            stDeviceInfo.httpConType = HTTP_CONTYPE.JSON;
-            stDeviceInfo.httpAuth = HTTP_AUTH.DIGEST;
-
-
-            strRetData = "";
-            strUri = string.Format("{0}://{1}:{2}/{3}", Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(Interface.HTTP_GET_CGI.SET_ADBOX_PORT));
+            string strUri = string.Format("{0}://{1}:{2}/{3}", Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(Interface.HTTP_GET_CGI.SET_ADBOX_PORT));
             if (HttpConnector.HttpInterfaceRun(new HttpSenderModel
             {
                 strUri = strUri

@@ -240,14 +240,13 @@ namespace DeviceManager.View
                 MessageBox.Show("No item selected.");
                 return;
             }
-            MessageBoxResult result = MessageBox.Show($"Do you really want to do Motion Sensor?", "Message", MessageBoxButton.YesNo);
+            MessageBoxResult result = MessageBox.Show("Do you really want to do Motion Sensor?", "Message", MessageBoxButton.YesNo);
 
             if (result == MessageBoxResult.No)
                 return;
-            CommonStatusView commonStatusView = new CommonStatusView(HTTP_GET_CGI.SET_MOSTIONSENSOR_STEP1_LOGIN_FORSET, mainWindow);
-            m_commonStatusView = commonStatusView;
-            commonStatusView.SetDeviceList(list);
-            commonStatusView.ShowDialog();
+            m_commonStatusView = new CommonStatusView(HTTP_GET_CGI.SET_MOSTIONSENSOR_STEP1_LOGIN_FORSET, mainWindow);
+            m_commonStatusView.SetDeviceList(list);
+            m_commonStatusView.ShowDialog();
             m_commonStatusView = null;
         }
 
@@ -265,10 +264,9 @@ namespace DeviceManager.View
             if (result == MessageBoxResult.No)
                 return;
             list.Add(m_selectedDeviceinfo);
-            CommonStatusView commonStatusView = new CommonStatusView(HTTP_GET_CGI.SET_MOSTIONSENSOR_STEP1_LOGIN_FORSET, mainWindow);
-            m_commonStatusView = commonStatusView;
-            commonStatusView.SetDeviceList(list);
-            commonStatusView.ShowDialog();
+            m_commonStatusView = new CommonStatusView(HTTP_GET_CGI.SET_MOSTIONSENSOR_STEP1_LOGIN_FORSET, mainWindow);
+            m_commonStatusView.SetDeviceList(list);
+            m_commonStatusView.ShowDialog();
             m_commonStatusView = null;
 
         }

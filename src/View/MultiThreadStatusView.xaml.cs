@@ -177,8 +177,7 @@ namespace DeviceManager.View
             _resourcePool.WaitOne();
             mainWindow.LogView(LOGLEVEL.ERROR, "FWUpdate", deviceInfo.IPADDR, string.Format("FWUpdate Enters Thread {0}", deviceInfo.IPADDR));
             SetStatus(deviceInfo.IPADDR, "Updating firmware.");
-            string uri;
-            uri = string.Format("{0}://{1}:{2}/{3}", Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(HTTP_GET_CGI.SET_AIBRIDGE_FIRMWAREUPDATE_READY));
+            string uri = string.Format("{0}://{1}:{2}/{3}", Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(HTTP_GET_CGI.SET_AIBRIDGE_FIRMWAREUPDATE_READY));
             string strReceiveBody = "";
             string body1 = string.Format("{{\"filesize\": {0}}}", m_FirmwarefileByte.Length);
 
@@ -188,7 +187,6 @@ namespace DeviceManager.View
             // firmware update ready
             //{'filesize' : <파일크기>}
 
-            senderModel = new Model.HttpSenderModel();
             senderModel.type = HTTP_GET_CGI.SET_AIBRIDGE_FIRMWAREUPDATE_READY;
             senderModel.strUri = uri;
             senderModel.strID = mainWindow.GetAccountID(deviceInfo);
@@ -268,7 +266,7 @@ namespace DeviceManager.View
                 httpHeader.Add("Content-Range", content_range_value);
                 Console.WriteLine(content_range_value);
 
-                double precent = (((double)start + 1) / ((double)fileTotalSize) * 100);
+                double precent = ((double)start + 1) / fileTotalSize * 100;
                 SetStatus(deviceInfo.IPADDR, string.Format("Firmware Uploading - {0:0.}%", precent));
 
                 uri = string.Format("{0}://{1}:{2}/{3}", Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(HTTP_GET_CGI.SET_AIBRIDGE_FIRMWAREUPDATE_UPLOAD));
@@ -449,8 +447,7 @@ namespace DeviceManager.View
             _resourcePool.WaitOne();
             mainWindow.LogView(LOGLEVEL.ERROR, "FWUpdate", deviceInfo.IPADDR, string.Format("FWUpdate Enters Thread {0}", deviceInfo.IPADDR));
             SetStatus(deviceInfo.IPADDR, "Updating firmware.");
-            string uri;
-            uri = string.Format("{0}://{1}:{2}/{3}", Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(HTTP_GET_CGI.SET_AIBOX_FIRMWAREUPDATE_READY));
+            string uri = string.Format("{0}://{1}:{2}/{3}", Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(HTTP_GET_CGI.SET_AIBOX_FIRMWAREUPDATE_READY));
             string strReceiveBody = "";
             string body1 = string.Format("{{\"filesize\": {0}}}", m_FirmwarefileByte.Length);
 
@@ -460,7 +457,6 @@ namespace DeviceManager.View
             // firmware update ready
             //{'filesize' : <파일크기>}
 
-            senderModel = new Model.HttpSenderModel();
             senderModel.type = HTTP_GET_CGI.SET_AIBOX_FIRMWAREUPDATE_READY;
             senderModel.strUri = uri;
             senderModel.strID = mainWindow.GetAccountID(deviceInfo);
@@ -540,7 +536,7 @@ namespace DeviceManager.View
                 httpHeader.Add("Content-Range", content_range_value);
                 Console.WriteLine(content_range_value);
 
-                double precent = (((double)start + 1) / ((double)fileTotalSize) * 100);
+                double precent = ((double)start + 1) / fileTotalSize * 100;
                 SetStatus(deviceInfo.IPADDR, string.Format("Firmware Uploading - {0:0.}%", precent));
 
                 uri = string.Format("{0}://{1}:{2}/{3}", Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(HTTP_GET_CGI.SET_AIBOX_FIRMWAREUPDATE_UPLOAD));
@@ -730,8 +726,7 @@ namespace DeviceManager.View
             JObject loginJson = new JObject();
             loginJson.Add("login", loginContent);
 
-            string Uri;
-            Uri = string.Format("{0}://{1}:{2}", Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
+            string Uri = string.Format("{0}://{1}:{2}", Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
             HttpConnector.HttpDeviceInfo2(HTTP_GET_CGI.SET_DVR_FIRMWARE_UPGRADE_LOGIN, Uri, "", mainWindow.GetAccountID(deviceInfo), mainWindow.GetAccountPass(deviceInfo), HTTP_TYPE.POST, loginJson.ToString(), deviceInfo.strLoginISESSIONID);
             _resourcePool.Release();
 
@@ -758,9 +753,7 @@ namespace DeviceManager.View
             loginJson.Add("login", loginContent);
 
             string strReceiveBody = "";
-            string Uri;
-
-            Uri = string.Format("{0}://{1}:{2}/cgi-bin/{3}", Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(HTTP_GET_CGI.SET_NETWORK_INFO_STEP1_LOGIN));
+            string Uri = string.Format("{0}://{1}:{2}/cgi-bin/{3}", Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(HTTP_GET_CGI.SET_NETWORK_INFO_STEP1_LOGIN));
             Model.HttpSenderModel senderModel = new Model.HttpSenderModel();
             senderModel.type = HTTP_GET_CGI.SET_NETWORK_INFO_STEP1_LOGIN;
             senderModel.strUri = Uri;
@@ -769,8 +762,7 @@ namespace DeviceManager.View
             senderModel.httpType = HTTP_TYPE.POST;
             senderModel.httpConType = HTTP_CONTYPE.JSON;
             senderModel.bySendBuffer = System.Text.Encoding.UTF8.GetBytes(loginJson.ToString());
-            bool bRet;
-            bRet = HttpConnector.HttpInterfaceRun(senderModel, ref strReceiveBody);
+            bool bRet = HttpConnector.HttpInterfaceRun(senderModel, ref strReceiveBody);
             if (!bRet)
             {
                 SetStatus(deviceInfo.IPADDR, strReceiveBody);

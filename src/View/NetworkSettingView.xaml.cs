@@ -78,7 +78,7 @@ namespace DeviceManager.View
             m_nRtspAuth = CB_RTSP_AUTHENTICATION.SelectedIndex;
             m_nHttpAuth = CB_HTTP_AUTHENTICATION.SelectedIndex;
 
-            List<LIST_DEVICEINFO> listLIST_DEVICEINFO = new List<LIST_DEVICEINFO>();
+            List<LIST_DEVICEINFO> checkedDeviceList = new List<LIST_DEVICEINFO>();
 
             if (m_selectedDeviceinfo == null)
             {
@@ -89,14 +89,13 @@ namespace DeviceManager.View
             if (MessageBox.Show(string.Format("hange network settings for {0}?", m_selectedDeviceinfo.IPADDR), "Message", MessageBoxButton.YesNo) == MessageBoxResult.No)
                 return;
 
-            listLIST_DEVICEINFO.Add(m_selectedDeviceinfo);
+            checkedDeviceList.Add(m_selectedDeviceinfo);
 
-            CommonStatusView commonStatusView = new CommonStatusView(HTTP_GET_CGI.SET_NETWORK_STEP1_LOGIN_FORSET, mainWindow);
-            m_commonStatusView = commonStatusView;
+            m_commonStatusView = new CommonStatusView(HTTP_GET_CGI.SET_NETWORK_STEP1_LOGIN_FORSET, mainWindow);
 
-            commonStatusView.SetDeviceList(listLIST_DEVICEINFO);
+            m_commonStatusView.SetDeviceList(checkedDeviceList);
 
-            commonStatusView.ShowDialog();
+            m_commonStatusView.ShowDialog();
 
             m_commonStatusView = null;
         }
@@ -130,15 +129,14 @@ namespace DeviceManager.View
                 return;
             }
 
-            if (MessageBox.Show(string.Format("Change network settings for all selecte devices?"), "Message", MessageBoxButton.YesNo) == MessageBoxResult.No)
+            if (MessageBox.Show("Change network settings for all selecte devices?", "Message", MessageBoxButton.YesNo) == MessageBoxResult.No)
                 return;
 
-            CommonStatusView commonStatusView = new CommonStatusView(HTTP_GET_CGI.SET_NETWORK_STEP1_LOGIN_FORSET, mainWindow);
-            m_commonStatusView = commonStatusView;
+            m_commonStatusView = new CommonStatusView(HTTP_GET_CGI.SET_NETWORK_STEP1_LOGIN_FORSET, mainWindow);
 
-            commonStatusView.SetDeviceList(listCheckedDevice);
+            m_commonStatusView.SetDeviceList(listCheckedDevice);
 
-            commonStatusView.ShowDialog();
+            m_commonStatusView.ShowDialog();
 
             m_commonStatusView = null;
         }

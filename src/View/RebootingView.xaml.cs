@@ -43,17 +43,16 @@ namespace DeviceManager.View
             if (MessageBox.Show("Reboot all selected devices?", "Message", MessageBoxButton.YesNo) == MessageBoxResult.No)
                 return;
 
-            CommonStatusView commonStatusView = new CommonStatusView(HTTP_GET_CGI.SET_CAMERA_REBOOTING_Multi, mainWindow);
-            m_commonStatusView = commonStatusView;
+            m_commonStatusView = new CommonStatusView(HTTP_GET_CGI.SET_CAMERA_REBOOTING_Multi, mainWindow);
 
-            commonStatusView.SetDeviceList(listCheckedDevice);
+            m_commonStatusView.SetDeviceList(listCheckedDevice);
 
-            commonStatusView.ShowDialog();
+            m_commonStatusView.ShowDialog();
         }
 
         void Btn_Single_Rebooting(object sender, RoutedEventArgs e)
         {
-            List<LIST_DEVICEINFO> listLIST_DEVICEINFO = new List<LIST_DEVICEINFO>();
+            List<LIST_DEVICEINFO> checkedDeviceList = new List<LIST_DEVICEINFO>();
 
             if (m_selectedDeviceinfo == null)
             {
@@ -64,14 +63,13 @@ namespace DeviceManager.View
             if (MessageBox.Show(string.Format("Reboot {0}?", m_selectedDeviceinfo.IPADDR), "Message", MessageBoxButton.YesNo) == MessageBoxResult.No)
                 return;
 
-            listLIST_DEVICEINFO.Add(m_selectedDeviceinfo);
+            checkedDeviceList.Add(m_selectedDeviceinfo);
 
-            CommonStatusView commonStatusView = new CommonStatusView(HTTP_GET_CGI.SET_CAMERA_REBOOTING_Multi, mainWindow);
-            m_commonStatusView = commonStatusView;
+            m_commonStatusView = new CommonStatusView(HTTP_GET_CGI.SET_CAMERA_REBOOTING_Multi, mainWindow);
 
-            commonStatusView.SetDeviceList(listLIST_DEVICEINFO);
+            m_commonStatusView.SetDeviceList(checkedDeviceList);
 
-            commonStatusView.ShowDialog();
+            m_commonStatusView.ShowDialog();
 
         }
 
@@ -116,7 +114,7 @@ namespace DeviceManager.View
 
                 if (RetValue == null)
                 {
-                    string strMessage = string.Format("FAIL : Not Connected");
+                    string strMessage = "FAIL : Not Connected";
                     m_commonStatusView.SetStatus(deviceinfo.IPADDR, strMessage, true);
                     return;
                 }

@@ -352,7 +352,7 @@ namespace DeviceManager.View
 
                 if (arrDeviceList.Find(x => x.DeviceIP.Equals(deviceinfo.IPADDR)).CheckConnection.Contains("Not"))
                 {
-                    SendMessage(deviceinfo.IPADDR, string.Format("Pass"), true);
+                    SendMessage(deviceinfo.IPADDR, "Pass", true);
                     continue;
                 }
 
@@ -366,7 +366,7 @@ namespace DeviceManager.View
                 JObject jsonLogin = new JObject();
                 jsonLogin.Add("login", json_Login);
 
-                SetStatus(deviceinfo.IPADDR, string.Format("Setting up..."));
+                SetStatus(deviceinfo.IPADDR, "Setting up...");
 
                 string strTempIp = string.Format("{0}://{1}:{2}", Define.GetHttpType(deviceinfo.nHttpType), deviceinfo.IPADDR, deviceinfo.HTTPPort);
                 HttpConnector.HttpDeviceInfo2(HTTP_GET_CGI.SET_SETUP_STEP1_LOGIN, strTempIp, "",
@@ -445,9 +445,8 @@ namespace DeviceManager.View
         {
             var threads = new List<Thread>();
 
-            foreach (LIST_DEVICEINFO item in arrCheckedList)
+            foreach (LIST_DEVICEINFO deviceInfo in arrCheckedList)
             {
-                var deviceInfo = item;
                 var thread = new Thread(() => SettingInfoThreadRun(deviceInfo));
                 thread.Start();
                 threads.Add(thread);

@@ -397,7 +397,7 @@ namespace DeviceManager.View
 
                     if (null == strDeviceType)
                     {
-                        string strMessage = string.Format("FAIL : Not Connected");
+                        string strMessage = "FAIL : Not Connected";
                         m_commonStatusView.SetStatus(deviceinfo.IPADDR, strMessage, true);
                         return;
                     }
@@ -422,7 +422,7 @@ namespace DeviceManager.View
 
                     if (null == strDeviceType)
                     {
-                        string strMessage = string.Format("FAIL : Not Connected");
+                        string strMessage = "FAIL : Not Connected";
                         m_commonStatusView.SetStatus(deviceinfo.IPADDR, strMessage, true);
                         return;
                     }

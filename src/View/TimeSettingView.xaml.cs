@@ -315,10 +315,8 @@ namespace DeviceManager.View
         }
         private void AiDeviceSetTime(String strRetData, int nTimeFmt)
         {
-            JToken tempToken = null;
-
             JObject result = MainWindow.TryParse(strRetData);
-            tempToken = result?["datetime"];
+            JToken tempToken = result?["datetime"];
             if (null == tempToken)
                 return;
 
