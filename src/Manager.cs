@@ -35,7 +35,7 @@ namespace DeviceManager
                 strCurBitratecon[i] = "";
             }
 
-            nAudioEnable = "";
+            strAudioEnable = "";
 
             nMinMicVol = 1;
             nMaxMicVol = 1;
@@ -65,7 +65,7 @@ namespace DeviceManager
         public int[] nCurAvarageBitrate = new int[3];
         public int[] nMinAvarageBitrate = new int[3];
         public int[] nMaxAvarageBitrate = new int[3];
-        public string nAudioEnable = "";
+        public string strAudioEnable = "";
 
         public int nMinMicVol;
         public int nMaxMicVol;

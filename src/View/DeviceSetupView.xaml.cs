@@ -16,7 +16,7 @@ namespace DeviceManager.View
         LIST_DEVICEINFO m_selectedDeviceinfo = null;
         SetupStatusView setupStatusView = null;
 
-        int bAudio;
+        int nAudioIsUse;
         int nInAudioVol;
         int nOutAudioVol;
 
@@ -131,12 +131,12 @@ namespace DeviceManager.View
                     for (int i = 0; i < 3; i++)
                     {
                         strKey = string.Format("codec{0}", i);
-                        JToken firstValue = videoValue[strKey];
-                        if(firstValue != null)
+                        JToken codecValue = videoValue[strKey];
+                        if(codecValue != null)
                         {
-                            JToken value = firstValue["value"];
+                            JToken value = codecValue["value"];
 
-                            firstValue["options"].ToObject<JObject>().Properties().Select(p => p.Name).ToList().ForEach(x =>
+                            codecValue["options"].ToObject<JObject>().Properties().Select(p => p.Name).ToList().ForEach(x =>
                             {
                                 deviceinfo.SetupSpec.arrCodec[i].Add(x);
                             });
@@ -144,10 +144,10 @@ namespace DeviceManager.View
                             deviceinfo.SetupSpec.strCurCodec[i] = value.ToString();
 
                             strKey = string.Format("resolution{0}", i);
-                            JToken sencondValue = videoValue[strKey];
-                            value = sencondValue["value"];
+                            JToken resolutionValue = videoValue[strKey];
+                            value = resolutionValue["value"];
 
-                            sencondValue["options"].ToObject<JObject>().Properties().Select(p => p.Name).ToList().ForEach(x =>
+                            resolutionValue["options"].ToObject<JObject>().Properties().Select(p => p.Name).ToList().ForEach(x =>
                             {
                                 deviceinfo.SetupSpec.arrSize[i].Add(x);
                             });
@@ -155,22 +155,22 @@ namespace DeviceManager.View
                             deviceinfo.SetupSpec.strCurSize[i] = value.ToString();
 
                             strKey = string.Format("fps{0}", i);
-                            JToken thirdValue = videoValue[strKey];
-                            deviceinfo.SetupSpec.nCurFps[i] = Convert.ToInt32(thirdValue["value"].ToString());
-                            deviceinfo.SetupSpec.nMinFps[i] = Convert.ToInt32(thirdValue["min"].ToString());
-                            deviceinfo.SetupSpec.nMaxFps[i] = Convert.ToInt32(thirdValue["max"].ToString());
+                            JToken fpsValue = videoValue[strKey];
+                            deviceinfo.SetupSpec.nCurFps[i] = Convert.ToInt32(fpsValue["value"].ToString());
+                            deviceinfo.SetupSpec.nMinFps[i] = Convert.ToInt32(fpsValue["min"].ToString());
+                            deviceinfo.SetupSpec.nMaxFps[i] = Convert.ToInt32(fpsValue["max"].ToString());
 
                             strKey = string.Format("gop_size{0}", i);
-                            JToken fourthValue = videoValue[strKey];
-                            deviceinfo.SetupSpec.nCurGop[i] = Convert.ToInt32(fourthValue["value"].ToString());
-                            deviceinfo.SetupSpec.nMinGop[i] = Convert.ToInt32(fourthValue["min"].ToString());
-                            deviceinfo.SetupSpec.nMaxGop[i] = Convert.ToInt32(fourthValue["max"].ToString());
+                            JToken gopValue = videoValue[strKey];
+                            deviceinfo.SetupSpec.nCurGop[i] = Convert.ToInt32(gopValue["value"].ToString());
+                            deviceinfo.SetupSpec.nMinGop[i] = Convert.ToInt32(gopValue["min"].ToString());
+                            deviceinfo.SetupSpec.nMaxGop[i] = Convert.ToInt32(gopValue["max"].ToString());
 
                             strKey = string.Format("bitctrl{0}", i);
-                            JToken fifthValue = videoValue[strKey];
-                            value = fifthValue["value"];
+                            JToken bitctrlValue = videoValue[strKey];
+                            value = bitctrlValue["value"];
 
-                            fifthValue["options"].ToObject<JObject>().Properties().Select(p => p.Name).ToList().ForEach(x =>
+                            bitctrlValue["options"].ToObject<JObject>().Properties().Select(p => p.Name).ToList().ForEach(x =>
                             {
                                 deviceinfo.SetupSpec.arrBitrateCon[i].Add(x);
                             });
@@ -178,10 +178,10 @@ namespace DeviceManager.View
                             deviceinfo.SetupSpec.strCurBitratecon[i] = value.ToString();
 
                             strKey = string.Format("bitavr{0}", i);
-                            JToken sixthValue = videoValue[strKey];
-                            deviceinfo.SetupSpec.nCurAvarageBitrate[i] = Convert.ToInt32(sixthValue["value"].ToString());
-                            deviceinfo.SetupSpec.nMinAvarageBitrate[i] = Convert.ToInt32(sixthValue["min"].ToString());
-                            deviceinfo.SetupSpec.nMaxAvarageBitrate[i] = Convert.ToInt32(sixthValue["max"].ToString());
+                            JToken bitavrValue = videoValue[strKey];
+                            deviceinfo.SetupSpec.nCurAvarageBitrate[i] = Convert.ToInt32(bitavrValue["value"].ToString());
+                            deviceinfo.SetupSpec.nMinAvarageBitrate[i] = Convert.ToInt32(bitavrValue["min"].ToString());
+                            deviceinfo.SetupSpec.nMaxAvarageBitrate[i] = Convert.ToInt32(bitavrValue["max"].ToString());
                         }
                     }
                 }
@@ -194,9 +194,9 @@ namespace DeviceManager.View
                     if (audioItemValue != null)
                     {
                         if (audioItemValue["value"].ToString().Equals("yes"))
-                            deviceinfo.SetupSpec.nAudioEnable = "Enable";
+                            deviceinfo.SetupSpec.strAudioEnable = "Enable";
                         else
-                            deviceinfo.SetupSpec.nAudioEnable = "Disable";
+                            deviceinfo.SetupSpec.strAudioEnable = "Disable";
                     }
 
                     strKey = "mic_volume";
@@ -316,11 +316,11 @@ namespace DeviceManager.View
                 }
 
                 // 2. Audio.
-                if (string.IsNullOrEmpty(tempspec.nAudioEnable) == false)
+                if (string.IsNullOrEmpty(tempspec.strAudioEnable) == false)
                 {
                     cbAudioIsUse.Items.Add("Enable");
                     cbAudioIsUse.Items.Add("Disable");
-                    if (tempspec.nAudioEnable.Equals("Enable"))
+                    if (tempspec.strAudioEnable.Equals("Enable"))
                     {
                         cbAudioIsUse.SelectedIndex = 0;
                     }

@@ -103,34 +103,34 @@ namespace DeviceManager.View
                     return;
                 try
                 {
-                    string arg = json_send["area"]["motion0"].ToString();
-                    if (!arg.Contains("0"))
+                    string strMotion0 = json_send["area"]["motion0"].ToString();
+                    if (!strMotion0.Contains("0"))
                         ckb_Area1SelectAll.IsChecked = true;
-                    if (!arg.Contains("1"))
+                    if (!strMotion0.Contains("1"))
                         ckb_Area1DeselectAll.IsChecked = true;
                     cb_Area1sensorDay.SelectedItem = json_send["sense"]["day0"].ToObject<int>();
                     cb_Area1sensorNight.SelectedItem = json_send["sense"]["night0"].ToObject<int>();
 
-                    string arg2 = json_send["area"]["motion1"].ToString();
-                    if (!arg2.Contains("0"))
+                    string strMotion1 = json_send["area"]["motion1"].ToString();
+                    if (!strMotion1.Contains("0"))
                         ckb_Area2SelectAll.IsChecked = true;
-                    if (!arg2.Contains("1"))
+                    if (!strMotion1.Contains("1"))
                         ckb_Area2DeselectAll.IsChecked = true;
                     cb_Area2sensorDay.SelectedItem = json_send["sense"]["day1"].ToObject<int>();
                     cb_Area2sensorNight.SelectedItem = json_send["sense"]["night1"].ToObject<int>();
 
-                    string arg3 = json_send["area"]["motion2"].ToString();
-                    if (!arg3.Contains("0"))
+                    string strMotion2 = json_send["area"]["motion2"].ToString();
+                    if (!strMotion2.Contains("0"))
                         ckb_Area3SelectAll.IsChecked = true;
-                    if (!arg3.Contains("1"))
+                    if (!strMotion2.Contains("1"))
                         ckb_Area3DeselectAll.IsChecked = true;
                     cb_Area3sensorDay.SelectedItem = json_send["sense"]["day2"].ToObject<int>();
                     cb_Area3sensorNight.SelectedItem = json_send["sense"]["night2"].ToObject<int>();
 
-                    string arg4 = json_send["area"]["motion3"].ToString();
-                    if (!arg4.Contains("0"))
+                    string strMotion3 = json_send["area"]["motion3"].ToString();
+                    if (!strMotion3.Contains("0"))
                         ckb_Area4SelectAll.IsChecked = true;
-                    if (!arg4.Contains("1"))
+                    if (!strMotion3.Contains("1"))
                         ckb_Area4DeselectAll.IsChecked = true;
                     cb_Area4sensorDay.SelectedItem = json_send["sense"]["day3"].ToObject<int>();
                     cb_Area4sensorNight.SelectedItem = json_send["sense"]["night3"].ToObject<int>();

@@ -60,14 +60,14 @@ namespace DeviceManager.View
         {
 
             if (CB_UPNP.SelectedIndex == 0)
-                ddnson = false;
-            else
-                ddnson = true;
-
-            if (CB_DDNS.SelectedIndex == 0)
                 upnpon = false;
             else
                 upnpon = true;
+
+            if (CB_DDNS.SelectedIndex == 0)
+                ddnson = false;
+            else
+                ddnson = true;
 
             if (CB_ISHTTPS.SelectedIndex == 0)
                 httpson = false;
@@ -104,14 +104,14 @@ namespace DeviceManager.View
         {
 
             if (CB_UPNP.SelectedIndex == 0)
-                ddnson = false;
-            else
-                ddnson = true;
-
-            if (CB_DDNS.SelectedIndex == 0)
                 upnpon = false;
             else
                 upnpon = true;
+
+            if (CB_DDNS.SelectedIndex == 0)
+                ddnson = false;
+            else
+                ddnson = true;
 
             if (CB_ISHTTPS.SelectedIndex == 0)
                 httpson = false;
@@ -150,13 +150,13 @@ namespace DeviceManager.View
             {
                 type = HTTP_GET_CGI.SET_NETWORK_UPNP_STEP3_SET;
                 jResult = deviceinfo.json_DeviceFromWeb_UPNP;
-                jResult["upnpon"] = ddnson;
+                jResult["upnpon"] = upnpon;
             }
             else if (getType == HTTP_GET_CGI.SET_NETWORK_DDNS_STEP2_GET_FORSET)
             {
                 type = HTTP_GET_CGI.SET_NETWORK_DDNS_STEP3_SET;
                 jResult = deviceinfo.json_DeviceFromWeb_DDNS;
-                jResult["ddnson"] = upnpon;
+                jResult["ddnson"] = ddnson;
             }
             else if (getType == HTTP_GET_CGI.SET_NETWORK_HTTPS_STEP2_GET_FORSET)
             {

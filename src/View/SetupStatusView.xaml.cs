@@ -52,7 +52,7 @@ namespace DeviceManager.View
         private string strAverageBitrate1 = "";
         private string strAverageBitrate2 = "";
 
-        private int bAudio;
+        private int nAudioIsUse;
         private int nInAudioVol;
         private int nOutAudioVol;
 
@@ -79,12 +79,12 @@ namespace DeviceManager.View
         {
             foreach (LIST_DEVICEINFO item in arrCheckedList)
             {
-                string bChecking = "Checking...";
-                if (item.bCheckConnection) bChecking = "Connected";
+                string strCheckConnection = "Checking...";
+                if (item.bCheckConnection) strCheckConnection = "Connected";
                 arrDeviceList.Add(new DeviceData()
                 {
                     DeviceIP = item.IPADDR,
-                    CheckConnection = bChecking,
+                    CheckConnection = strCheckConnection,
                     UpdateState = "preparing"
                 });
             }
@@ -263,7 +263,7 @@ namespace DeviceManager.View
 
                 }
 
-                if (!String.IsNullOrEmpty(specData.nAudioEnable))
+                if (!String.IsNullOrEmpty(specData.strAudioEnable))
                 {
                     if (!cbAudioIsUse.Items.Contains("Enable"))
                         cbAudioIsUse.Items.Add("Enable");
@@ -272,7 +272,7 @@ namespace DeviceManager.View
                         cbAudioIsUse.Items.Add("Disable");
 
 
-                    if (specData.nAudioEnable.Equals("Enable"))
+                    if (specData.strAudioEnable.Equals("Enable"))
                         cbAudioIsUse.SelectedIndex = 0;
                     else
                         cbAudioIsUse.SelectedIndex = 1;
@@ -330,7 +330,7 @@ namespace DeviceManager.View
             strAverageBitrate2 = cbAverageBitrate2.Text;
 
 
-            bAudio = cbAudioIsUse.SelectedIndex;
+            nAudioIsUse = cbAudioIsUse.SelectedIndex;
             if (int.TryParse(cbMicVol.Text, out int nMicVol))
                 nInAudioVol = nMicVol;
             if (int.TryParse(cbSpeakerVol.Text, out int nSpeakerVol))
@@ -559,7 +559,7 @@ namespace DeviceManager.View
         public void SetDeviceAudio(LIST_DEVICEINFO deviceinfo)
         {
             JObject audioData = deviceinfo.json_DeviceFromWebAudioData;
-            if (bAudio == 0)
+            if (nAudioIsUse == 0)
                 audioData["enable"] = 1;
             else
                 audioData["enable"] = 0;

@@ -238,14 +238,14 @@ namespace DeviceManager.View
                     return;
                 }
 
-                JObject VRes = MainWindow.TryParse(strResult);
-                if (null == VRes)
+                JObject exportInfo = MainWindow.TryParse(strResult);
+                if (null == exportInfo)
                 {
                     MessageBox.Show("SystemDB Down Ready Fail - The json data received is invalid.");
                     return;
                 }
 
-                JToken data = VRes["url"];
+                JToken data = exportInfo["url"];
                 if (null == data)
                 {
                     MessageBox.Show("SystemDB Down Ready Fail - There are no Expires,Token of Json data");
@@ -374,14 +374,14 @@ namespace DeviceManager.View
         {
             Application.Current.Dispatcher.BeginInvoke(new Action(delegate ()
             {
-                string strDeviceType = "";
+                string strReturnCode = "";
                 if (null == m_commonStatusView) return;
 
                 if (getType == SET_CAMERA_REBOOTING || getType== SET_CAMERA_REBOOTING_Multi)
                 {
-                    if (deviceinfo.mDeviceInfo.TryGetValue("return_code", out strDeviceType))
+                    if (deviceinfo.mDeviceInfo.TryGetValue("return_code", out strReturnCode))
                     {
-                        if (Convert.ToInt32(strDeviceType, 16) == 0)
+                        if (Convert.ToInt32(strReturnCode, 16) == 0)
                         {
                             deviceinfo.STATUS = "Complete";
                             m_commonStatusView.SetStatus(deviceinfo.IPADDR, "Complete", true);
@@ -395,7 +395,7 @@ namespace DeviceManager.View
                         }
                     }
 
-                    if (null == strDeviceType)
+                    if (null == strReturnCode)
                     {
                         string strMessage = "FAIL : Not Connected";
                         m_commonStatusView.SetStatus(deviceinfo.IPADDR, strMessage, true);
@@ -404,9 +404,9 @@ namespace DeviceManager.View
                 }
                 else if (getType == SET_CAMERA_FACTORYDEFAOUT || getType == SET_CAMERA_FACTORYDEFAOUT_Multi)
                 {
-                    if (deviceinfo.mDeviceInfo.TryGetValue("return_code", out strDeviceType))
+                    if (deviceinfo.mDeviceInfo.TryGetValue("return_code", out strReturnCode))
                     {
-                        if (Convert.ToInt32(strDeviceType, 16) == 0)
+                        if (Convert.ToInt32(strReturnCode, 16) == 0)
                         {
                             deviceinfo.STATUS = "Complete";
                             m_commonStatusView.SetStatus(deviceinfo.IPADDR, "Complete", true);
@@ -420,7 +420,7 @@ namespace DeviceManager.View
                         }
                     }
 
-                    if (null == strDeviceType)
+                    if (null == strReturnCode)
                     {
                         string strMessage = "FAIL : Not Connected";
                         m_commonStatusView.SetStatus(deviceinfo.IPADDR, strMessage, true);

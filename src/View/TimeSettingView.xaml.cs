@@ -73,7 +73,7 @@ namespace DeviceManager.View
         bool bDst = true;
         int nTimezoneIndex = 0;
 
-        bool nUseNTPSync = true;
+        bool bUseNTPSync = true;
         int nTimeSyncHour;
 
         int nPickYear;
@@ -480,7 +480,7 @@ namespace DeviceManager.View
             JObject JsonData = deviceinfo.json_DeviceFromWebTimeSync;
             JsonData["dateFormat"] = nDateFormat;
             JsonData["timeFormat"] = nTimeformat;
-            JsonData["autoTimeSync"] = nUseNTPSync;
+            JsonData["autoTimeSync"] = bUseNTPSync;
             JsonData["timeServer"] = strTimeServer;
             JsonData["syncTime"] = nTimeSyncHour;
             JsonData["timezoneIndex"] = nTimezoneIndex;
@@ -492,7 +492,7 @@ namespace DeviceManager.View
             int nHour = nPickHour;
             if (nPickHourSep == 1) nHour = nPickHour + 12;
 
-            if (!nUseNTPSync)
+            if (!bUseNTPSync)
             {
                 set_time.Add("year", nPickYear);
                 set_time.Add("mon", nPickMon);
@@ -518,7 +518,7 @@ namespace DeviceManager.View
             nDateFormat = CB_dateFormat.SelectedIndex;
             nTimeformat = CB_timeFormat.SelectedIndex;
 
-            nUseNTPSync = Radio_TimeSync_NTP.IsChecked.Value;
+            bUseNTPSync = Radio_TimeSync_NTP.IsChecked.Value;
             nTimezoneIndex = cb_Timezone.SelectedIndex;
             nTimeSyncHour = CB_TimeSyncHour.SelectedIndex;
 
@@ -590,7 +590,7 @@ namespace DeviceManager.View
             nDateFormat = CB_dateFormat.SelectedIndex;
             nTimeformat = CB_timeFormat.SelectedIndex;
 
-            nUseNTPSync = Radio_TimeSync_NTP.IsChecked.Value;
+            bUseNTPSync = Radio_TimeSync_NTP.IsChecked.Value;
             nTimezoneIndex = cb_Timezone.SelectedIndex;
             nTimeSyncHour = CB_TimeSyncHour.SelectedIndex;
 
@@ -700,10 +700,10 @@ namespace DeviceManager.View
             string strTimeSvr = strTimeServer;
             string strTimeZone = "";
 
-            string bUseNTPSync = "true";
+            string strAutoSync = "true";
             string strDst = "true";
 
-            if (!nUseNTPSync) { bUseNTPSync = "false"; }
+            if (!bUseNTPSync) { strAutoSync = "false"; }
             if (!bDst) { strDst = "false"; }
 
             if (nDateFormat == 0)
@@ -738,7 +738,7 @@ namespace DeviceManager.View
                     HttpConnector.GetHttpProtocol(HTTP_GET_CGI.SET_AIBRIDGE_DATETIME_SETUPINFO));
 
             strData = string.Format("{{\"auto_sync\": {0}, \"datefmt\": \"{1}\", \"dst\": {2}, \"timefmt\": \"{3}\", \"timesvr\": \"{4}\",\"tz\": \"{5}\"}}",
-                bUseNTPSync, strDate, strDst, strTime, strTimeSvr, strTimeZone);
+                strAutoSync, strDate, strDst, strTime, strTimeSvr, strTimeZone);
 
             if (false == HttpConnector.HttpInterfaceRun(
             new HttpSenderModel
@@ -799,10 +799,10 @@ namespace DeviceManager.View
             String strTimeSvr = strTimeServer;
             String strTimeZone = "";
 
-            String bUseNTPSync = "true";
+            String strAutoSync = "true";
             String strDst = "true";
 
-            if (!nUseNTPSync) { bUseNTPSync = "false"; }
+            if (!bUseNTPSync) { strAutoSync = "false"; }
             if (!bDst) { strDst = "false"; }
 
             if (nDateFormat == 0)
@@ -837,7 +837,7 @@ namespace DeviceManager.View
                     HttpConnector.GetHttpProtocol(HTTP_GET_CGI.SET_ADBOX_DATETIME_SETUPINFO));
 
             strData = string.Format("{{\"auto_sync\": {0}, \"datefmt\": \"{1}\", \"dst\": {2}, \"timefmt\": \"{3}\", \"timesvr\": \"{4}\",\"tz\": \"{5}\"}}",
-                bUseNTPSync, strDate, strDst, strTime, strTimeSvr, strTimeZone);
+                strAutoSync, strDate, strDst, strTime, strTimeSvr, strTimeZone);
 
             if (false == HttpConnector.HttpInterfaceRun(
             new HttpSenderModel
