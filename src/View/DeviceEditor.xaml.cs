@@ -12,6 +12,7 @@ namespace DeviceManager.View
     public partial class DeviceEditor : Window
     {
         MainWindow mainWindow;
+        bool m_bAiBridge;
         public DeviceEditor(MainWindow _mainWindow)
         {
             this.mainWindow = _mainWindow;
@@ -54,6 +55,7 @@ namespace DeviceManager.View
             {
                 this.rb_DeviceType_AIBOX.IsChecked = true;
             }
+            m_bAiBridge = selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_TYPE.AIBRIDGE;
             Tv_ItemHttpPort.Text = string.Format("{0}", selectedDeviceinfo.HTTPPort);
             Tv_ItemID.Text = selectedDeviceinfo.ID;
             Tv_ItemPasswd.Password = selectedDeviceinfo.strPasswd;
@@ -115,6 +117,7 @@ namespace DeviceManager.View
             {
                 this.rb_DeviceType_AIBOX.IsChecked = true;
             }
+            m_bAiBridge = selectedDeviceinfo.mDeviceData.vend[2] == (byte)DEVICE_TYPE.AIBRIDGE;
             Tv_ItemHttpPort.Text = string.Format("{0}", selectedDeviceinfo.HTTPPort);
             Tv_ItemID.Text = selectedDeviceinfo.ID;
             Tv_ItemPasswd.Password = selectedDeviceinfo.strPasswd;
@@ -137,7 +140,7 @@ namespace DeviceManager.View
             {
                 item.HTTPPort = int.Parse(Tv_ItemHttpPort.Text);
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
                 item.HTTPPort = 0;
                 MessageBox.Show("Please enter a Port value normally.");
@@ -166,7 +169,7 @@ namespace DeviceManager.View
             }
             else if (rb_DeviceType_AIBOX.IsChecked == true)
             {
-                item.mDeviceData.vend[2] = (byte)DEVICE_TYPE.AIBOX;
+                item.mDeviceData.vend[2] = m_bAiBridge ? (byte)DEVICE_TYPE.AIBRIDGE : (byte)DEVICE_TYPE.AIBOX;
             }
 
 

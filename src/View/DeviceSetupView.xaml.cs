@@ -372,9 +372,9 @@ namespace DeviceManager.View
             setupStatusView = new SetupStatusView();
             setupStatusView.SetDeviceList(checkedDeviceList);
 
+            setupStatusView.Topmost = true;
             setupStatusView.ShowDialog();
 
-            setupStatusView.Topmost = true;
             setupStatusView = null;
             // Refresh
             SetSelectedDevice(m_selectedDeviceinfo);
@@ -392,9 +392,9 @@ namespace DeviceManager.View
             setupStatusView = new SetupStatusView();
             setupStatusView.SetDeviceList(checkedDeviceList);
 
+            setupStatusView.Topmost = true;
             setupStatusView.ShowDialog();
 
-            setupStatusView.Topmost = true;
             setupStatusView = null;
             // Refresh
             SetSelectedDevice(m_selectedDeviceinfo);

@@ -282,8 +282,9 @@ namespace DeviceManager.View
             //최초 상태보기 UI 띄우기
             statusView.AddIpChangeList(m_selectedDeviceinfo.Model, m_selectedDeviceinfo.IPADDR, m_selectedDeviceinfo.MACADDR, newIP, IsDhcp);
 
+            LIST_DEVICEINFO selectedDeviceinfo = m_selectedDeviceinfo;
             Thread thrUpdate = new Thread(() => {
-                ChangeIP(deviceIPChangeinfo, m_selectedDeviceinfo);
+                ChangeIP(deviceIPChangeinfo, selectedDeviceinfo);
             });
             thrUpdate.Start();
 

@@ -139,7 +139,7 @@ namespace DeviceManager.View
                 } 
                 catch (Exception ex)
                 {
-                    
+                    mainWindow.LogView(LOGLEVEL.ERROR, "MOTIONSENSOR", deviceinfo.IPADDR, "The json data received is invalid.");
                 }
                 
             }));
@@ -170,7 +170,8 @@ namespace DeviceManager.View
                 }
             }catch(Exception ex)
             {
-                
+                SendMessage(deviceinfo.IPADDR, "FAIL : The json data received is invalid.", true);
+                return;
             }
             string strPath = string.Format("{0}://{1}:{2}", Define.GetHttpType(deviceinfo.nHttpType), deviceinfo.IPADDR, deviceinfo.HTTPPort);
             

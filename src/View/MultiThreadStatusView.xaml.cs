@@ -48,7 +48,18 @@ namespace DeviceManager.View
                 btn_StartFirmwareUpdate.IsEnabled = false;
             }));
 
-            m_FirmwarefileByte = System.IO.File.ReadAllBytes(m_strFullfileName);
+            try
+            {
+                m_FirmwarefileByte = System.IO.File.ReadAllBytes(m_strFullfileName);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                Application.Current.Dispatcher.BeginInvoke(new Action(delegate {
+                    FileLoadStaus.Text = ex.Message;
+                    btn_Corfirm.IsEnabled = true;
+                }));
+                return;
+            }
 
             Application.Current.Dispatcher.BeginInvoke(new Action(delegate {
                 FileLoadStaus.Text = "Firmware Update Ready";
@@ -807,7 +818,7 @@ namespace DeviceManager.View
             Uri = string.Format("{0}://{1}:{2}/upload", Model.Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
 
             strReceiveBody = HttpConnector.FirmwareUpdate(Uri, mainWindow.GetAccountID(deviceInfo), mainWindow.GetAccountPass(deviceInfo), true, m_FirmwarefileByte, m_strfileName, strCookie , HTTP_AUTH.BASIC);
-            if (!bRet)
+            if (strReceiveBody.StartsWith("FAIL : "))
             {
                 SetStatus(deviceInfo.IPADDR, strReceiveBody);
                 _resourcePool.Release();
@@ -977,6 +988,11 @@ namespace DeviceManager.View
                     senderModel.strCookie = strCookie;
 
                     bRet = HttpConnector.HttpInterfaceRun(senderModel, ref strReceiveBody);
+                    if (!bRet)
+                    {
+                        SetStatus(deviceInfo.IPADDR, strReceiveBody);
+                        break;
+                    }
 
                     // Success
                     SetStatus(deviceInfo.IPADDR, "Success");

@@ -603,6 +603,8 @@ namespace DeviceManager.View
         
         private bool check_valid_password(string pw)
         {
+            if (pw.Length < 8 || pw.Length > 16)
+                return false;
 
             if (!System.Text.RegularExpressions.Regex.IsMatch(pw, "[a-z]"))
                 return false;

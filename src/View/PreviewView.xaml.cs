@@ -77,6 +77,7 @@ namespace DeviceManager.View
                     Subview_VlcViewControl.SourceProvider.MediaPlayer.Pause();
                     Subview_VlcViewControl.SourceProvider.MediaPlayer.Stop();
                     m_bCurIsPreview = false;
+                    m_strCurRtspUrl = "";
                 }
 
                 if (m_strRtspUrl.Equals(m_strCurRtspUrl) == false && m_bPreview && !string.IsNullOrEmpty(m_strRtspUrl))
@@ -90,6 +91,7 @@ namespace DeviceManager.View
                     m_bCurIsPreview = true;
                 }
             }
+            Subview_VlcViewControl.SourceProvider.Dispose();
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)

@@ -211,7 +211,7 @@ namespace DeviceManager.View
 
                         if (specData.nCurFps[i] == nFps)
                         {
-                            nSelectIndex = nIndex;
+                            nSelectIndex = cbFps[i].Items.IndexOf(nFps);
                         }
                         nIndex++;
                     }
@@ -242,7 +242,7 @@ namespace DeviceManager.View
 
                         if (specData.strCurBitratecon[i].ToUpper().Equals(strBitrateControl.ToUpper()))
                         {
-                            nSelectIndex = nIndex;
+                            nSelectIndex = cbBitratecon[i].Items.IndexOf(strBitrateControl);
                         }
                         nIndex++;
                     }

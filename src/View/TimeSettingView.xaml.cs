@@ -400,7 +400,7 @@ namespace DeviceManager.View
             }
             catch (FormatException)
             {
-                Console.WriteLine("is not in the correct format.");
+                mainWindow.LogView(LOGLEVEL.ERROR, "TIMESYNC", m_selectedDeviceinfo.IPADDR, "The device time is not in the correct format.");
             }
             Console.WriteLine(dateTime.ToString());
 
@@ -469,7 +469,7 @@ namespace DeviceManager.View
                 }
                 catch (Exception )
                 {
-                    
+                    mainWindow.LogView(LOGLEVEL.ERROR, "TIMESYNC", deviceinfo.IPADDR, "The json data received is invalid.");
                 }
             }));
                 
@@ -728,7 +728,7 @@ namespace DeviceManager.View
                 strTime = "%l:%M:%S %p";
             }
 
-            string[] szToken = nTimezoneIndex < 0 ? new string[0] : szTimezone[nTimezoneIndex].Split(new char[] { ' ' });
+            string[] szToken = nTimezoneIndex < 0 ? new string[0] : szTimezone[nTimezoneIndex].Split(new char[] { ' ' }, 2);
             if (szToken.Length == 2)
             {
                 strTimeZone = szToken[1];
@@ -827,7 +827,7 @@ namespace DeviceManager.View
                 strTime = "%l:%M:%S %p";
             }
 
-            String[] szToken = nTimezoneIndex < 0 ? new String[0] : szTimezone[nTimezoneIndex].Split(new char[] { ' ' });
+            String[] szToken = nTimezoneIndex < 0 ? new String[0] : szTimezone[nTimezoneIndex].Split(new char[] { ' ' }, 2);
             if (szToken.Length == 2)
             {
                 strTimeZone = szToken[1];

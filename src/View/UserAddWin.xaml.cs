@@ -48,10 +48,10 @@ namespace DeviceManager.View
         private void OK_Click(object sender, RoutedEventArgs e)
         {
             this.DialogResult = true;
-            if (tb_userid.Text == "admin" || tb_userid.Text == "ADMIN")
+            LIST_USERINFO userInfo = LIST_USERINFO.GetInstance().Find(x=> x.UserId.Equals(tb_userid.Text, StringComparison.OrdinalIgnoreCase));
+            if ((tb_userid.Text == "admin" || tb_userid.Text == "ADMIN") && userInfo != null)
             {
                 //수정의경우
-                LIST_USERINFO userInfo = LIST_USERINFO.GetInstance().Find(x=> x.UserId.Equals(tb_userid.Text));
                 userInfo.UserPasswd = pb_userpasswd.Password;
                 userInfo.UserEmail = tb_useremail.Text;
                

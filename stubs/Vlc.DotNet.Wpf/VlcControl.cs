@@ -20,7 +20,7 @@ namespace Vlc.DotNet.Wpf
         }
     }
 
-    public class VlcSourceProvider
+    public class VlcSourceProvider : IDisposable
     {
         private readonly Action<string> m_showText;
 
@@ -34,6 +34,12 @@ namespace Vlc.DotNet.Wpf
         public void CreatePlayer(DirectoryInfo libDirectory)
         {
             MediaPlayer = new VlcMediaPlayer(m_showText);
+        }
+
+        public void Dispose()
+        {
+            MediaPlayer?.Stop();
+            MediaPlayer = null;
         }
     }
 }
