@@ -189,7 +189,6 @@ namespace DeviceManager.View
                         nIndex++;
                     }
                     cbSize[i].SelectedIndex = nSelectIndex;
-                    nIndex = 0;
                     nSelectIndex = 0;
 
                     //Fps
@@ -213,7 +212,6 @@ namespace DeviceManager.View
                         {
                             nSelectIndex = cbFps[i].Items.IndexOf(nFps);
                         }
-                        nIndex++;
                     }
 
                     cbFps[i].SelectedIndex = nSelectIndex;
@@ -230,7 +228,6 @@ namespace DeviceManager.View
                     tbGob[i].Text = specData.nCurGop[i].ToString();
                     cbGopRange[i].Text = string.Format("[{0} - {1}]", nMinGop[i], nMaxGop[i]);
                     nSelectIndex = 0;
-                    nIndex = 0;
 
                     //BitrateControl
                     foreach (string strBitrateControl in specData.arrBitrateCon[i])
@@ -244,7 +241,6 @@ namespace DeviceManager.View
                         {
                             nSelectIndex = cbBitratecon[i].Items.IndexOf(strBitrateControl);
                         }
-                        nIndex++;
                     }
                     cbBitratecon[i].SelectedIndex = nSelectIndex;
 
