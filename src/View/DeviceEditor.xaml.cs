@@ -81,7 +81,7 @@ namespace DeviceManager.View
         }
         private void bt_ListEdit(object sender, RoutedEventArgs e)
         {
-            var deviceinfo = GetDeviceInfo();
+            var deviceinfo = GetDeviceInfo(true);
             if (deviceinfo == null)
             {
                 return;
@@ -124,7 +124,7 @@ namespace DeviceManager.View
         }
 
 
-        LIST_DEVICEINFO GetDeviceInfo()
+        LIST_DEVICEINFO GetDeviceInfo(bool bEdit = false)
         {
 
             if (string.IsNullOrEmpty(Tv_ItemHttpPort.Text))
@@ -169,7 +169,7 @@ namespace DeviceManager.View
             }
             else if (rb_DeviceType_AIBOX.IsChecked == true)
             {
-                item.mDeviceData.vend[2] = m_bAiBridge ? (byte)DEVICE_TYPE.AIBRIDGE : (byte)DEVICE_TYPE.AIBOX;
+                item.mDeviceData.vend[2] = bEdit && m_bAiBridge ? (byte)DEVICE_TYPE.AIBRIDGE : (byte)DEVICE_TYPE.AIBOX;
             }
 
 
